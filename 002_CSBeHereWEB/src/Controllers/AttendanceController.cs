@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using Lantavex.Base;
-using CSBase;
 using CSBeHereEFModel;
 using CSBeHereWEB.Extensions;
 using CSBeHereWEB.Extensions.CsAuthentication;

@@ -4,9 +4,8 @@ using System.Linq;
 using CSBeHereEFModel;
 using Csbehere.Utils;
 using MilaLio.Data;
-using CSBeHereEFPlus;
 using Lantavex.Base;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using MilaLio.PresenceXForms;
 using MilaLio.Utils;
 
@@ -64,6 +63,8 @@ namespace Csbehere.Utils
         public System.Func<bool> authorizationmissing;
         public System.Collections.Generic.IEnumerable<int> presauthids;
         public int? mealtickets;
+        /// <summary>The second leg of a transfer that starts at work; nothing sets it here.</summary>
+        public bool leg2is2_fromrtfstartordwork;
 
         /// <summary>
         /// Open start uses the given date, open end the current time; a negative span is clipped to

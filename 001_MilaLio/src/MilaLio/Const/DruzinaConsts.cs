@@ -1,4 +1,4 @@
-using DraviRaEFModel;
+using CSBeHereEFModel;
 
 namespace MilaLio.Const
 {

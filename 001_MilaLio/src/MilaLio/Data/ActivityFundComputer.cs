@@ -1,7 +1,7 @@
 using System.Data;
-using System.Data.Entity;
-using DraviRaEFModel;
-using Dravira.Utils;
+using Microsoft.EntityFrameworkCore;
+using CSBeHereEFModel;
+using Csbehere.Utils;
 using MilaLio.Utils;
 using Lantavex.Base;
 using Z.EntityFramework.Plus;
@@ -14,7 +14,7 @@ namespace MilaLio.Data
     /// </summary>
     public class ActivityFundComputer 
     {
-        private readonly DraviraDbContext _dbctx;
+        private readonly CsbehereDbContext _dbctx;
         private readonly int[] personids;  
         private readonly QueryFutureEnumerable<actrefvalue> actrefvaluesfut;
 
@@ -22,7 +22,7 @@ namespace MilaLio.Data
         /// A null apersonids or activityids leaves that filter off. Only reference rows valid on
         /// today's date are read.
         /// </summary>
-        public ActivityFundComputer(DraviraDbContext adbctx, int[] apersonids, int[] activityids = null)
+        public ActivityFundComputer(CsbehereDbContext adbctx, int[] apersonids, int[] activityids = null)
         {
             _dbctx = adbctx;
             personids = apersonids;

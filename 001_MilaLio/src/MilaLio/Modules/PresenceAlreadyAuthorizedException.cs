@@ -1,11 +1,4 @@
-using CSBase.Collections.ObservableCollection;
-using CSBase.Data.SqlClient;
-using CSBase.Extensions;
-using CSBase.UI.UIExtensions;
 using CSBeHereEFModel;
-using CSBeHereEFModel.Enums;
-using CSBeHereReports;
-using CSBeHereReports.DataGeneratorRecords;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;

@@ -15,12 +15,13 @@ namespace MilaLio.Utils
         {
             // ToList flattens each person's presences once so the later grouping does not re-run
             // the SelectMany.
+            var scope = new PresenceComputerScope { pc = pc };
             var blocks1 = (from p in pc.presencesandpauses
-                           select new { p.person, presence = p.presence.SelectMany(b => b.p2) }).ToList();
+                           select scope.expandbyday(p)).ToList();
 
             var blocks2 = from two in blocks1
-                          from b in two.presence
-                          select new { two.person, p2 = b };
+                          from b in two.p2
+                          select new al<aj<person, IEnumerable<ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>, ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>(two, b);
 
 
             var lp = pc.blockpresences;
@@ -30,23 +31,19 @@ namespace MilaLio.Utils
                        orderby bp.bp.personid, bp.bp.persondutyid, bp.bp.datetimefrom
                        group new onepresence
                        {
-                           datetimefrom = bp.bp.datetimefrom,
-                           datetimeto = bp.bp.datetimeto,
-                           roundedhoursfrom = DateTimeUtils.otheradjustmenttoquarterhoursnotnull(bp.bp.datetimefrom),
-                           roundedhoursto = DateTimeUtils.otheradjustmenttoquarterhoursnotnull(bp.bp.datetimeto),
-                           activity = bp.activity
+                           @from = bp.bp.datetimefrom,
+                           to = bp.bp.datetimeto,
+                           rawfrom = bp.bp.datetimefrom,
+                           rawto = bp.bp.datetimeto,
+                           activity = bp.act,
+                           vacationid = bp.vac?.vacationid,
+                           note = bp.vac?.note,
+                           authorizationmissing = new VacationScope { bp = bp }.isauthorizationmissing
                        } by new { bp.personduty, bp.bp.personid } into pg
                        select pg;
 
             var lpp2 = from p in blocks2
-                       group new onepresence
-                       {
-                           datetimefrom = p.p2.datetimefrom,
-                           datetimeto = p.p2.datetimeto,
-                           roundedhoursfrom = DateTimeUtils.otheradjustmenttoquarterhoursnotnull(p.p2.datetimefrom),
-                           roundedhoursto = DateTimeUtils.otheradjustmenttoquarterhoursnotnull(p.p2.datetimeto),
-                           activity = p.p2.activity
-                       } by new { p.p2.personduty, p.person.personid };
+                       group generateonepresence(p, scope) by new { p.p2.personduty, p.p1.p1.personid };
 
 
             // Grouping again on the shared key merges pause and block entries of the same person
@@ -72,8 +69,8 @@ namespace MilaLio.Utils
             // Transfer entries are kept only when their quarter-hour rounded span is positive.
             // TransferAtWorkID entries also need leg2is2_fromrtfstartordwork. Other entries only
             // need a positive raw span.
-            l1.ForEach(cp => cp.presence = cp.presence.Where(pi => (pi.activity.dotransfer && ((pi.activity.activityid != CSBeHereEFModel.Properties.Settings.Default.TransferAtWorkID) || pi.leg2is2_fromrtfstartordwork) && (pi.roundedhoursfrom < pi.roundedhoursto)) ||
-                                                                    (!pi.activity.dotransfer && (pi.datetimefrom < pi.datetimeto)))
+            l1.ForEach(cp => cp.presence = cp.presence.Where(pi => (pi.activity.dotransfer && ((pi.activity.activityid != CSBeHereEFModel.Properties.Settings.Default.TransferAtWorkID) || pi.leg2is2_fromrtfstartordwork) && (pi.from < pi.to)) ||
+                                                                    (!pi.activity.dotransfer && (pi.rawfrom < pi.rawto)))
                                    );
             // Persons whose entries were all filtered out are dropped rather than reported with an
             // empty presence.

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using Dravira.Utils;
+using Csbehere.Utils;
 
 using Z.EntityFramework.Plus;
 
-using DraviRaEFModel;
+using CSBeHereEFModel;
 
 namespace MilaLio.Utils
 {
@@ -17,7 +17,7 @@ namespace MilaLio.Utils
         /// both dates inclusive. The result is lazy, so the joins and computations run when it is
         /// enumerated, using the already loaded data.
         /// </summary>
-        public static IEnumerable<Dravira.Utils.personstat> computepersonstats(DraviraDbContext dbctx, DateTime startdate, DateTime enddate, int[]? personids, bool evaluateauthorizations)
+        public static IEnumerable<Csbehere.Utils.personstat> computepersonstats(CsbehereDbContext dbctx, DateTime startdate, DateTime enddate, int[]? personids, bool evaluateauthorizations = false)
         {
             // True only when the range starts on a 1st and ends on a last day, e.g. 1 Mar to 31
             // May. When false, all three sick leave totals come out as zero.
@@ -55,6 +55,7 @@ namespace MilaLio.Utils
             var dutyids = allpresences.Where(cp => cp.personduty != null).Select(cp => cp.personduty!.persondutyid).ToList();
             // Resolving this future also executes the pending duties query.
             var fundedactivities = activitiesfuture.ToList();
+            var scope = new CombineScope { startdate = startdate, enddateplus1 = enddate.AddDays(1), dutyids = dutyids, isonewholemonth = isonewholemonth, iswholemonths = iswholemonths, fundedactivities = fundedactivities, evaluateauthorizations = evaluateauthorizations };
             // Only duties that appear in the computed presences are returned. A duty with no
             // shifts gets a dutysum of zero. A duty matched by several combined presences yields
             // one stat per match. Foreign presence is total minus working and is clamped at zero.
@@ -63,7 +64,7 @@ namespace MilaLio.Utils
             // Every funded activity gets a FundedActivities entry, with zero duration when it has
             // no presence.
             return dutiesfuture
-                .Where(pd => dutyids.Contains(pd.persondutyid))
+                .Where(pd => scope.isdutyrelevant(pd))
                 .ToList()
                 .GroupJoin(        // We get the totals worktime for each person 
                                    // for the whole month by summing activities.
@@ -87,131 +88,11 @@ namespace MilaLio.Utils
                 .SelectMany(a => a.gcp.DefaultIfEmpty(),
                     (a, cp) => new { a, cp }
                 )
-                .Select(a => new
-                {
-                    a,
-                    dutysum = TimeSpan.FromHours((double)a.a.a.ss.dutysum),
-                })
-                .Select(a => new            // We compute the working time.
-                {
-                    a,
-                    totalpresence = a.a.cp == null ? TimeSpan.Zero : a.a.cp.presence
-                        .Aggregate(TimeSpan.Zero, (sum, p) => sum + p.duration),
-                })
-                .Select(a => new
-                {
-                    a,
-                    workingpresence = a.a.a.a.a.a.pd.ministeriallyfundedleaves.Select(kv => kv.Value)
-                            .Aggregate(a.a.a.a.a.a.pd.TotalVariableLeave, (sum, d) => sum + d)
-                        + (a.a.a.a.a.a.pd.IsWorkDay(evaluateauthorizations) ?
-                            a.a.a.a.a.a.pd.TotalVariableLeave : TimeSpan.Zero),
-                })
-                .Select(a => new
-                {
-                    a,
-                    foreignpresence = a.a.totalpresence - a.workingpresence,
-                })
-                .Select(a => new
-                {
-                    a,
-                    groupedonepresences =
-                        a.a.a.a.a.cp == null ? null :
-                        from p in a.a.a.a.a.cp.presence
-                        group p by p.activity.activityid,
-                })
-                .Select(a => new
-                {
-                    a.a.a.a.a.a.a.a.a.pd,
-                    computedpersonstat = new personstat
-                    {
-                        DutySum = a.a.a.a.a.a.a.a.ss.dutysum,
-                        WorkingDays = a.a.a.a.a.a.a.a.a.pd.WorkDayCounter,
-                        RegularFreeDays = isonewholemonth ? a.a.a.a.a.a.a.a.a.pd.RegularFreeDaysCounter : null,
-                        TotalPresence = a.a.foreignpresence > TimeSpan.Zero ? a.a.foreignpresence + a.a.a.workingpresence : a.a.a.workingpresence,
-                        WorkingPresence = a.a.a.workingpresence,
-                        ForeignPresence = a.a.foreignpresence > TimeSpan.Zero ? a.a.foreignpresence : TimeSpan.Zero,
-                        TotalForeign = a.a.foreignpresence > TimeSpan.Zero ? a.a.foreignpresence : null,
-                        SickLeaveTotal = (a.a.a.a.a.a.cp == null ? TimeSpan.Zero : a.a.a.a.a.a.cp.presence.Where(p => p.activity.sickleave && iswholemonths)
-                            .Aggregate(TimeSpan.Zero, (sum, p) => sum + p.duration)),
-                        SickLeaveWithAssignedAllowance = (a.a.a.a.a.a.cp == null ? TimeSpan.Zero : a.a.a.a.a.a.cp.presence.Where(p => p.activity.sickleave && p.personduty.permitsickleaveallowance && iswholemonths)
-                            .Aggregate(TimeSpan.Zero, (sum, p) => sum + p.duration)),
-                        SickLeaveWithoutAssignedAllowance = (a.a.a.a.a.a.cp == null ? TimeSpan.Zero : a.a.a.a.a.a.cp.presence.Where(p => p.activity.sickleave && !p.personduty.permitsickleaveallowance && iswholemonths)
-                            .Aggregate(TimeSpan.Zero, (sum, p) => sum + p.duration)),
-                        Total2Week = a.a.a.a.a.a.a.a.a.pd.Total2Weeks(a.a.a.a.a.a.cp),
-                        PossibleOvertime = a.a.a.a.a.a.a.a.a.pd.PossibleOvertime(a.a.a.workingpresence,
-                            a.a.a.a.a.a.a.a.a.pd.WorkingProgram - a.a.a.a.a.a.a.a.a.pd.TotalFixedLeave,
-                            a.a.a.a.a.a.a.a.a.pd.WorkingProgram - a.a.a.a.a.a.a.a.a.pd.TotalFixedLeave + a.a.a.a.a.a.a.a.a.pd.MaximalVariableLeave),
-                        Overtime = a.a.a.a.a.a.a.a.a.pd.Overtime(a.a.a.workingpresence,
-                            a.a.a.a.a.a.a.a.a.pd.WorkingProgram - a.a.a.a.a.a.a.a.a.pd.TotalFixedLeave + a.a.a.a.a.a.a.a.a.pd.MaximalVariableLeave),
-                        UnpaidOvertime = a.a.a.a.a.a.a.a.a.pd.UnpaidOvertime(a.a.a.workingpresence, a.a.a.a.a.a.cp),
-                        UndertimeHours = a.a.a.a.a.a.a.a.a.pd.UndertimeHours(a.a.a.a.a.a.cp),
-                        PayedAnywhereElse = a.a.a.a.a.a.a.a.a.pd.PayedAnywhereElse,
-                        Comment = a.a.a.a.a.a.a.a.a.pd.Comment,
-                        RequiredMin = a.a.a.a.a.a.a.a.a.pd.WorkingProgram - a.a.a.a.a.a.a.a.a.pd.TotalFixedLeave,
-                        RequiredMax = a.a.a.a.a.a.a.a.a.pd.WorkingProgram - a.a.a.a.a.a.a.a.a.pd.TotalFixedLeave + a.a.a.a.a.a.a.a.a.pd.MaximalVariableLeave,
-                        ActivitiesUsed2 = a.a.a.a.a.a.a.a.a.pd.ActivitiesUsed2(a.a.a.a.a.a.cp),
-                        FundedActivities = fundedactivities.GroupJoin(a.a.a.a.a.a.cp == null ? Array.Empty<Dravira.Utils.onepresence>() : a.a.a.a.a.a.cp.presence,
-                            a => a.activityid, p => p.activity.activityid,
-                            (a, gp) => new
-                            {
-                                activity = a,
-                                totalfunded = gp.Aggregate(TimeSpan.Zero, (sum, p) => sum + p.duration),
-                            })
-                            .ToDictionary(gp => gp.activity,
-                                gp => new persondutymonthactivitysum
-                                {
-                                    persondutyid = -1,
-                                    activity = null!,
-                                    solemnity = false,
-                                    duration = TimeSpan.FromHours(-1),
-                                    mrday = false,
-                                    wrsday = false,
-                                    fridayafter13 = false,
-                                    sundayorholiday = false,
-                                    overtimesaturday = false,
-                                    specificovertime = false,
-                                    mrdayh = false,
-                                    wrsdayh = false,
-                                    sundayorholidayh = false,
-                                    mrdaym = false,
-                                    wrsdaym = false,
-                                    sundayorholidaym = false,
-                                    mrdayhm = false,
-                                    wrsdayhm = false,
-                                    sundayorholidayhm = false,
-                                    publicholidayunworkable = TimeSpan.FromHours(-1),
-                                    fundedhoursmax = TimeSpan.Zero,
-                                },
-                                new personfundedovertimeevaluator())
-                    }
-                })
-            .Select(a => new personstat
-            {
-                PersondutyId = a.pd.persondutyid,
-                FirstName = a.pd.person.firstname,
-                Surname = a.pd.person.surname,
-                DutySum = a.computedpersonstat.DutySum,
-                WorkingDays = a.computedpersonstat.WorkingDays,
-                RegularFreeDays = a.computedpersonstat.RegularFreeDays,
-                TotalPresence = a.computedpersonstat.TotalPresence,
-                WorkingPresence = a.computedpersonstat.WorkingPresence,
-                ForeignPresence = a.computedpersonstat.ForeignPresence,
-                TotalForeign = a.computedpersonstat.TotalForeign,
-                SickLeaveTotal = a.computedpersonstat.SickLeaveTotal,
-                SickLeaveWithAssignedAllowance = a.computedpersonstat.SickLeaveWithAssignedAllowance,
-                SickLeaveWithoutAssignedAllowance = a.computedpersonstat.SickLeaveWithoutAssignedAllowance,
-                Total2Week = a.computedpersonstat.Total2Week,
-                PossibleOvertime = a.computedpersonstat.PossibleOvertime,
-                UnpaidOvertime = a.computedpersonstat.UnpaidOvertime,
-                Overtime = a.computedpersonstat.Overtime,
-                UndertimeHours = a.computedpersonstat.UndertimeHours,
-                PayedAnywhereElse = a.computedpersonstat.PayedAnywhereElse,
-                Comment = a.computedpersonstat.Comment,
-                RequiredMin = a.computedpersonstat.RequiredMin,
-                RequiredMax = a.computedpersonstat.RequiredMax,
-                ActivitiesUsed2 = a.computedpersonstat.ActivitiesUsed2,
-                FundedActivities = a.computedpersonstat.FundedActivities,
-            });
+                .Select(a => getpersonstat(startdate, scope.enddateplus1, fundedactivities, evaluateauthorizations, a.a.a.a.pd, a.a.a.ss.dutysum, a.cp,
+                    TimeSpan.FromHours((double)a.a.a.ss.dutysum), scope.presencelength(a.cp), scope.worktimelength(a.cp), scope.presencelength(a.cp) - scope.worktimelength(a.cp),
+                    a.cp == null ? Enumerable.Empty<IGrouping<int, onepresence>>() : a.cp.presence.GroupBy(p => p.activity.activityid),
+                    scope.currentmonthworksum(a.a.a.a.pd), scope.previousmonthworksum(a.a.a.a.pd), scope.nextmonthworksum(a.a.a.a.pd), scope.currentmonthactivitysums(a.a.a.a.pd),
+                    scope.previousmonthactivitysums(a.a.a.a.pd), scope.nextmonthactivitysums(a.a.a.a.pd), scope.previousfoundactivitysums(a.a.a.a.pd), scope.nextfoundactivitysums(a.a.a.a.pd)));
         }
     }
 }

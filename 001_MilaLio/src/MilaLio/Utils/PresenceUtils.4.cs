@@ -33,27 +33,27 @@ public static partial class PresenceUtils
             // them.
             if (el.Item1 != null)
             {
-                yield return ToPersonPresence(el);
+                yield return ToPersonPresence(el, areas);
             }
-        }
-
-        PersonPresence ToPersonPresence((roundedpresence, List<simplefromtoactivity>?) pres)
-        {
-            var ret = new PersonPresence(pres.Item1.basepresence.GetAuthorizationState(), pres.Item1.basepresence.GetPresenceType())
-            {
-                Activity = pres.Item1.activity,
-                Area = pres.Item1.areaid != null ? areas[(int)pres.Item1.areaid] : null,
-                Interval = new Interval(pres.Item1.from ?? DateTime.MinValue, pres.Item1.to ?? DateTime.Now),
-                RoundedInterval = new Interval(pres.Item1.roundedfrom ?? DateTime.MinValue, pres.Item1.roundedto ?? DateTime.Now),
-                IsOpen = pres.Item1.to == null,
-                Presence = pres.Item1,
-                Pauses = pres.Item2
-            };
-            return ret;
         }
     }
 
-    public static DefaultingDictionary<int, List<PersonPresence>?> FindPresenceAndPauses(PresenceComputer pc)
+    static PersonPresence ToPersonPresence((roundedpresence, List<simplefromtoactivity>?) pres, Dictionary<int, area> areas)
+    {
+        var ret = new PersonPresence(pres.Item1.basepresence.GetAuthorizationState(), pres.Item1.basepresence.GetPresenceType())
+        {
+            Activity = pres.Item1.activity,
+            Area = pres.Item1.areaid != null ? areas[(int)pres.Item1.areaid] : null,
+            Interval = new Interval(pres.Item1.from ?? DateTime.MinValue, pres.Item1.to ?? DateTime.Now),
+            RoundedInterval = new Interval(pres.Item1.roundedfrom ?? DateTime.MinValue, pres.Item1.roundedto ?? DateTime.Now),
+            IsOpen = pres.Item1.to == null,
+            Presence = pres.Item1,
+            Pauses = pres.Item2
+        };
+        return ret;
+    }
+
+    public static DefaultingDictionary<int, List<PersonPresence>?> FindPresenceAndPauses(this PresenceComputer pc)
     {
         return pc.presencesandpauses.ToDefaultingDictionary(it => it.Item1.personid, it => MakePresences(it.Item2, pc.areas).ToList(), null);
     }

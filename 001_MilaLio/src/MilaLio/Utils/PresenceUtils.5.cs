@@ -1,15 +1,11 @@
 using CSBeHereEFModel;
-using Csbehere.Extensions;
 using Lantavex.Base;
-using Csbehere.EF;
-using CSBeHereEFModel.Data;
-using Quartz;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Z.EntityFramework.Plus;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Csbehere.Utils;
 
 namespace MilaLio.Utils
@@ -38,6 +34,8 @@ namespace MilaLio.Utils
 
 		private sealed partial class PresenceComputerScope
 		{
+			public PresenceComputer pc;
+
 			/// <summary>
 			/// Keeps a day slice if it starts inside [startdate, enddateplus1) or ends inside
 			/// (startdate, enddateplus1], so blocks crossing either boundary survive. An open start
@@ -115,6 +113,20 @@ namespace MilaLio.Utils
 			/// so callers must check for null.
 			/// </summary>
 			internal IEnumerable<persondutymonthactivitysum> currentmonthactivitysums(personduty pd) => isonewholemonth ? pd.persondutymonthactivitysums.Where(pdmas => pdmas.month >= startdate && pdmas.month < enddateplus1) : null;
+
+			internal IEnumerable<persondutymonthactivitysum> previousmonthactivitysums(personduty pd) => iswholemonths ? pd.persondutymonthactivitysums.Where(pdmas => pdmas.month >= startdate.AddMonths(-1) && pdmas.month < startdate) : null;
+
+			internal IEnumerable<persondutymonthactivitysum> nextmonthactivitysums(personduty pd) => iswholemonths ? pd.persondutymonthactivitysums.Where(pdmas => pdmas.month >= enddateplus1 && pdmas.month < enddateplus1.AddMonths(1)) : null;
+
+			/// <summary>
+			/// The latest saved sum of each activity before the period, however far back.
+			/// </summary>
+			internal Dictionary<activity, persondutymonthactivitysum> previousfoundactivitysums(personduty pd) => pd.persondutymonthactivitysums.Where(pdmas => pdmas.month < startdate).GroupBy(pdmas => pdmas.activity).ToDictionary(g => g.Key, g => g.OrderBy(pdmas => pdmas.month).Last());
+
+			/// <summary>
+			/// The earliest saved sum of each activity after the period.
+			/// </summary>
+			internal Dictionary<activity, persondutymonthactivitysum> nextfoundactivitysums(personduty pd) => pd.persondutymonthactivitysums.Where(pdmas => pdmas.month >= enddateplus1).GroupBy(pdmas => pdmas.activity).ToDictionary(g => g.Key, g => g.OrderBy(pdmas => pdmas.month).First());
 		}
 	}
 }

@@ -113,8 +113,8 @@ public static partial class PresenceUtils
                                                                         null)
                                          : null,
                       containsunauthorized = evaluateauthorizations
-                                                 ? cp != null && cp.presence.Any(p => !p
-                                                                                  .authorize ==
+                                                 ? cp != null && cp.presence.Any(p => p
+                                                                                  .authorizationmissing() ==
                                                                                   true)
                                                  : (bool?)null,
                       odpracovanodni = pd.reportingtype
@@ -206,7 +206,7 @@ public static partial class PresenceUtils
             {
                 // An item with an activity or an area is emitted on its own and does not depend on
                 // the next item.
-                yield return li(previous, areas);
+                yield return ToPersonPresence(previous, areas);
             }
 
             previous = tp;
@@ -214,6 +214,6 @@ public static partial class PresenceUtils
 
         // A trailing gap has no following item to close it, so only a real item is emitted here.
         if (previous.rp.activity is not null || previous.rp.areaid is not null)
-            yield return li(previous, areas);
+            yield return ToPersonPresence(previous, areas);
     }
 }

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace MilaLio.Utils
 {
-    public static class PresenceUtils
+    public static partial class PresenceUtils
     {
         public static IEnumerable<ItemAndIntervals<T>> GeneratePauses<T>(this IEnumerable<T> intervals, Func<T, Interval> dogenerate, TimeSpan pauseafter, TimeSpan pauselength)
         {

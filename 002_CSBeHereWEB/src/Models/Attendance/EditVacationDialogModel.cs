@@ -85,14 +85,14 @@ namespace CSBeHereWEB.Models.Attendance
                 list.Add(new SelectListItem
                 {
                     Text = generally.FirstHalf,
-                    Value = DayPart.first.ToString(),
-                    Selected = (base.Fraction == DayPart.first)
+                    Value = DayPart.FirstHalf.ToString(),
+                    Selected = (base.Fraction == DayPart.FirstHalf)
                 });
                 list.Add(new SelectListItem
                 {
                     Text = generally.SecondHalf,
-                    Value = DayPart.second.ToString(),
-                    Selected = (base.Fraction == DayPart.second)
+                    Value = DayPart.SecondHalf.ToString(),
+                    Selected = (base.Fraction == DayPart.SecondHalf)
                 });
                 return list;
             }

@@ -2,7 +2,7 @@ using CSBeHereEFModel;
 using MilaLio.Utils;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Web.Mvc;
 
