@@ -68,9 +68,9 @@ namespace MilaLio.Utils
             List<combinedpresences> l1 = computecombinedpresence_all(pc).ToList();
             // Transfer entries are kept only when their quarter-hour rounded span is positive.
             // TransferAtWorkID entries also need leg2is2_fromrtfstartordwork. Other entries only
-            // need a positive raw span.
-            l1.ForEach(cp => cp.presence = cp.presence.Where(pi => (pi.activity.dotransfer && ((pi.activity.activityid != CSBeHereEFModel.Properties.Settings.Default.TransferAtWorkID) || pi.leg2is2_fromrtfstartordwork) && (pi.from < pi.to)) ||
-                                                                    (!pi.activity.dotransfer && (pi.rawfrom < pi.rawto)))
+            // need a positive raw span; an open span lasts until now.
+            l1.ForEach(cp => cp.presence = cp.presence.Where(pi => (pi.activity.dotransfer && ((pi.activity.activityid != CSBeHereEFModel.Properties.Settings.Default.TransferAtWorkID) || pi.leg2is2_fromrtfstartordwork) && (pi.from < (pi.to ?? DateTime.Now))) ||
+                                                                    (!pi.activity.dotransfer && (pi.rawfrom < (pi.rawto ?? DateTime.Now))))
                                    );
             // Persons whose entries were all filtered out are dropped rather than reported with an
             // empty presence.

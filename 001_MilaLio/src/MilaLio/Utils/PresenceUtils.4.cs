@@ -89,7 +89,7 @@ public static partial class PresenceUtils
         List<int> personduties_without_monthsum = [];
         // Only duties that have started by today are considered, and only if they are open-ended
         // or ended by today.
-        foreach (var duty in dbctx.personduties.Where(pd => pd.personid == userID && pd.fromdate <= DateTime.Today && (pd.todate == null || pd.todate <= DateTime.Today)))
+        foreach (var duty in dbctx.personduties.Where(pd => pd.personid == userID && pd.fromdate <= DateTime.Today && (pd.todate == null || pd.todate <= DateTime.Today)).ToList())
         {
             var lastMonthWorkSum = (from pdms in dbctx.persondutymonthworksums
                                    where pdms.persondutyid == duty.persondutyid && pdms.monthendminutes != null
