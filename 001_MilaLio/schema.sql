@@ -249,3 +249,113 @@ language sql stable as $$
                        order by m.month desc limit 1) s on true
     where pd.fromdate <= $1 and (pd.todate is null or pd.todate >= $1) and coalesce(s.monthstarthours, pda.firstyearfund) is not null
 $$;
+
+-- Refuses a change that touches a clock event made by an authorized worktime change.
+create function checknotauthorized(p_personid integer, p_authids integer[], p_from timestamp, p_to timestamp)
+returns void language plpgsql as $$
+begin
+    if exists (select 1 from effauthentication e join worktimechange w on w.worktimechangeid = e.createdwtcid
+               where e.personid = p_personid and w.presauthid is not null
+                 and (e.authenticationid = any(p_authids) or (e.requesttime >= p_from and e.requesttime <= p_to))) then
+        raise exception 'Úprava zamítnuta - Požadovaná úprava by pozměnila už autorizovanou prezenci.';
+    end if;
+end $$;
+
+-- Creates a presence (wtctype 1) or changes one (wtctype 2, its start and inner events given) of a
+-- person from begin to end, each given as the nearest clock event, now, or a custom time (no end:
+-- the presence stays open). The clock events of the original presence and those inside the new
+-- span are deleted by the new worktime change; the state after the end is kept.
+create function editpresence(p_loggedpersonid integer, p_personid integer, p_persondutyid integer, p_areaid integer, p_activityid integer,
+    p_nearestauthbeforeid integer, p_now boolean, p_otherbeginning timestamp, p_nearestauthafterid integer, p_closingnow boolean, p_otherend timestamp,
+    p_wtctype smallint, p_originalstartauthid integer, p_innerauthenticationids text, p_note text)
+returns integer language plpgsql as $$
+declare
+    v_begin timestamp;
+    v_end timestamp;
+    v_wtc integer;
+    v_originals integer[];
+    v_after record;
+begin
+    v_begin := case when p_nearestauthbeforeid is not null then (select requesttime from effauthentication where authenticationid = p_nearestauthbeforeid)
+                    when p_now then localtimestamp(0) else p_otherbeginning end;
+    v_end := case when p_nearestauthafterid is not null then (select requesttime from effauthentication where authenticationid = p_nearestauthafterid)
+                  when p_closingnow then localtimestamp(0) else p_otherend end;
+    if v_begin is null then
+        raise exception 'Presence without a beginning';
+    end if;
+    if v_end is not null and v_end <= v_begin then
+        raise exception 'Nelze vložit prezenci nulové délky';
+    end if;
+    v_originals := array_remove(string_to_array(coalesce(p_innerauthenticationids, ''), ',')::integer[] || p_originalstartauthid, null);
+    perform checknotauthorized(p_personid, v_originals, v_begin, coalesce(v_end, v_begin));
+
+    insert into worktimechange (personid, madebypersonid, wtctype) values (p_personid, p_loggedpersonid, p_wtctype) returning worktimechangeid into v_wtc;
+    update authentication set deletedwtcid = v_wtc
+    where personid = p_personid and deletedwtcid is null
+      and (authenticationid = any(v_originals) or requesttime = v_begin or (requesttime > v_begin and requesttime < v_end));
+    if v_end is not null and not exists (select 1 from effauthentication where personid = p_personid and requesttime = v_end) then
+        select activityid, toareaid, persondutyid into v_after from effauthentication
+        where personid = p_personid and requesttime < v_end order by requesttime desc, authenticationid desc limit 1;
+        insert into authentication (personid, requesttime, authtype, toareaid, activityid, persondutyid, createdwtcid)
+        values (p_personid, v_end, 0, v_after.toareaid, v_after.activityid, v_after.persondutyid, v_wtc);
+    end if;
+    insert into authentication (personid, requesttime, authtype, toareaid, activityid, persondutyid, note, createdwtcid)
+    values (p_personid, v_begin, 0, p_areaid, p_activityid, p_persondutyid, nullif(p_note, ''), v_wtc);
+    return v_wtc;
+end $$;
+
+-- Deletes the presence that starts at the clock event: that event and the following ones that
+-- continue the same presence, by a new worktime change.
+create function deletepresence(p_loggedpersonid integer, p_authenticationid integer, p_wtctype smallint)
+returns integer language plpgsql as $$
+declare
+    v_start effauthentication;
+    v_next effauthentication;
+    v_wtc integer;
+begin
+    select * into v_start from effauthentication where authenticationid = p_authenticationid;
+    if v_start is null then
+        raise exception 'Presence not found';
+    end if;
+    perform checknotauthorized(v_start.personid, array[p_authenticationid], v_start.requesttime, v_start.requesttime);
+    insert into worktimechange (personid, madebypersonid, wtctype) values (v_start.personid, p_loggedpersonid, p_wtctype) returning worktimechangeid into v_wtc;
+    update authentication set deletedwtcid = v_wtc where authenticationid = p_authenticationid;
+    for v_next in select * from effauthentication where personid = v_start.personid and requesttime >= v_start.requesttime order by requesttime, authenticationid loop
+        exit when v_next.activityid is distinct from v_start.activityid or v_next.toareaid is distinct from v_start.toareaid
+            or v_next.persondutyid is distinct from v_start.persondutyid or v_next.note is distinct from v_start.note;
+        perform checknotauthorized(v_start.personid, array[v_next.authenticationid], null, null);
+        update authentication set deletedwtcid = v_wtc where authenticationid = v_next.authenticationid;
+    end loop;
+    return v_wtc;
+end $$;
+
+-- Undoes the newest worktime change of the person: its clock events go, those it deleted come
+-- back. Returns its id, or null when there is none.
+create function deletelastworktimechange(p_loggedpersonid integer)
+returns integer language plpgsql as $$
+declare
+    v_wtc worktimechange;
+begin
+    select * into v_wtc from worktimechange where personid = p_loggedpersonid order by madeat desc, worktimechangeid desc limit 1;
+    if v_wtc is null then
+        return null;
+    end if;
+    if v_wtc.presauthid is not null then
+        raise exception 'Změna pracovní doby je už autorizována.';
+    end if;
+    delete from worktimechange where worktimechangeid = v_wtc.worktimechangeid;
+    return v_wtc.worktimechangeid;
+end $$;
+
+-- Records a pass of a person into an activity (null: leaving) at a time, by the logged person.
+create function setpresence(p_loggedpersonid integer, p_personid integer, p_persondutyid integer, p_areaid integer, p_activityid integer,
+    p_time timestamp, p_authentdeviceid integer, p_wtctype smallint, p_note text)
+returns integer language plpgsql as $$
+declare
+    v_wtc integer;
+begin
+    insert into worktimechange (personid, madebypersonid, wtctype) values (p_personid, p_loggedpersonid, p_wtctype) returning worktimechangeid into v_wtc;
+    insert into authentication (personid, requesttime, authentdeviceid, authtype, toareaid, activityid, persondutyid, note, createdwtcid)
+    values (p_personid, p_time, p_authentdeviceid, 0, p_areaid, p_activityid, p_persondutyid, p_note, v_wtc);
+    return v_wtc;
+end $$;

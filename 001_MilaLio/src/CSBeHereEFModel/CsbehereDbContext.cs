@@ -64,6 +64,10 @@ namespace CSBeHereEFModel
             mb.Entity<vacation>().ToTable("vacation");
             mb.Entity<worktimechange>().ToTable("worktimechange").HasOne(w => w.person1).WithMany().HasForeignKey(w => w.madebypersonid);
             mb.Entity<worktimerounding>().ToTable("worktimerounding");
+            mb.Entity<role>().ToTable("role");
+            mb.Entity<personrole>().ToTable("personrole").HasKey(r => new { r.personid, r.roleid });
+            mb.Entity<rolearea>().ToTable("rolearea").HasKey(r => new { r.roleid, r.areaid });
+            mb.Entity<roleactivity>().ToTable("roleactivity").HasKey(r => new { r.roleid, r.activityid });
             mb.Entity<computeblockpresence_Result>().HasNoKey().ToView(null);
             mb.Entity<persondutyactivityfundreference>().HasNoKey().ToView(null);
         }
@@ -92,8 +96,8 @@ namespace CSBeHereEFModel
         public int? deletelastworktimechange(int loggedpersonid)
             => Scalar<int?>($"select deletelastworktimechange({loggedpersonid})");
 
-        public void setpresence(int? loggedpersonid, int personid, int? areaid, int? persondutyid, int? activityid, DateTime time, int? authentdeviceid, short authtype, string note)
-            => Database.ExecuteSqlInterpolated($"select setpresence({loggedpersonid}::int, {personid}, {areaid}::int, {persondutyid}::int, {activityid}::int, {time}::timestamp, {authentdeviceid}::int, {authtype}, {note}::text)");
+        public void setpresence(int? loggedpersonid, int personid, int? persondutyid, int? areaid, int? activityid, DateTime time, int? authentdeviceid, short wtctype, string note)
+            => Database.ExecuteSqlInterpolated($"select setpresence({loggedpersonid}::int, {personid}, {persondutyid}::int, {areaid}::int, {activityid}::int, {time}::timestamp, {authentdeviceid}::int, {wtctype}, {note}::text)");
 
         public TransactionForNotifications BeginTransaction() => new TransactionForNotifications(Database.BeginTransaction());
 
@@ -130,5 +134,25 @@ namespace CSBeHereEFModel
         /// </summary>
         public bool CanPersonChangePassPresenceOfOtherPerson(int? loggedpersonid, int personid)
             => loggedpersonid == null || relatedpersons.Any(rp => rp.masterpersonid == loggedpersonid && rp.relatedpersonid == personid && rp.relationtype == (short)CSEntity.RelationType.manager);
+
+        /// <summary>
+        /// Authorizes the worktime changes and vacations by one presence authorization of the
+        /// logged person; each of them must exist and not be authorized yet.
+        /// </summary>
+        public void TestAndAuthorizePresences(int[] worktimechangeids, int[] vacationids, int? loggedpersonid)
+        {
+            var wtcs = worktimechanges.Where(w => worktimechangeids.Contains(w.worktimechangeid)).ToList();
+            var vacs = vacations.Where(v => vacationids.Contains(v.vacationid)).ToList();
+            if (wtcs.Count != worktimechangeids.Distinct().Count() || vacs.Count != vacationids.Distinct().Count())
+                throw new InvalidOperationException("presence to authorize not found");
+            if (wtcs.Any(w => w.presauthid != null) || vacs.Any(v => v.presauthid != null))
+                throw new InvalidOperationException("Already authorized!");
+            var auth = new presauth { personid = loggedpersonid, madeat = DateTime.Now };
+            Add(auth);
+            SaveChanges();
+            wtcs.ForEach(w => w.presauthid = auth.presauthid);
+            vacs.ForEach(v => v.presauthid = auth.presauthid);
+            SaveChanges();
+        }
     }
 }

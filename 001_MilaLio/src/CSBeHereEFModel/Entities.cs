@@ -329,3 +329,32 @@ namespace CSBeHereEFModel
         public activity activity { get => Lazy(ref _activity); set => _activity = value; }
     }
 }
+
+namespace CSBeHereEFModel
+{
+    /// <summary>Roles give their persons areas and activities (person_allroles, person_allactivities, person.allareas).</summary>
+    public class role
+    {
+        public int roleid { get; set; }
+        public string name { get; set; }
+        public bool swaccess_www { get; set; }
+    }
+
+    public class personrole
+    {
+        public int personid { get; set; }
+        public int roleid { get; set; }
+    }
+
+    public class rolearea
+    {
+        public int roleid { get; set; }
+        public int areaid { get; set; }
+    }
+
+    public class roleactivity
+    {
+        public int roleid { get; set; }
+        public int activityid { get; set; }
+    }
+}
