@@ -1,6 +1,10 @@
 -- Attendance database (PostgreSQL). Loaded once into an empty database: psql -f schema.sql
 -- Enums are stored as integers with the values of CSBeHereEFModel/Enums.cs.
 
+-- The version of this schema; the web application refuses another one.
+create table dbversion (version integer not null);
+insert into dbversion values (1);
+
 create table area (
     areaid serial primary key,
     name text not null
@@ -50,7 +54,8 @@ create table person (
 create table role (
     roleid serial primary key,
     name text not null,
-    swaccess_www boolean not null default false
+    swaccess_www boolean not null default false,
+    modules text[] not null default '{}'
 );
 
 create table personrole (
@@ -69,6 +74,13 @@ create table roleactivity (
     roleid integer not null references role on delete cascade,
     activityid integer not null references activity on delete cascade,
     primary key (roleid, activityid)
+);
+
+create table personstdactivity (
+    personid integer not null references person on delete cascade,
+    actcatid smallint not null,
+    activityid integer not null references activity,
+    primary key (personid, actcatid)
 );
 
 create table relatedperson (
@@ -205,7 +217,7 @@ create view effauthentication as
     from authentication where deletedwtcid is null;
 
 create view person_allroles as
-    select pr.personid, r.roleid, r.name, r.swaccess_www
+    select pr.personid, r.roleid, r.name, r.swaccess_www, r.modules
     from personrole pr join role r on r.roleid = pr.roleid;
 
 create view person_allactivities as
@@ -359,3 +371,18 @@ begin
     values (p_personid, p_time, p_authentdeviceid, 0, p_areaid, p_activityid, p_persondutyid, p_note, v_wtc);
     return v_wtc;
 end $$;
+
+-- The working days (Monday to Friday) that a block from datefrom to dateto takes, each the part
+-- timeto - timefrom of a day, and the hours of them on the duty.
+create function vacationlength_days(p_persondutyid integer, p_datefrom date, p_dateto date, p_timefrom numeric, p_timeto numeric)
+returns double precision language sql stable as $$
+    select (count(*) * (p_timeto - p_timefrom))::double precision
+    from generate_series(p_datefrom::timestamp, p_dateto::timestamp, interval '1 day') d
+    where extract(isodow from d) < 6
+$$;
+
+create function vacationlength_hours(p_persondutyid integer, p_datefrom date, p_dateto date, p_timefrom numeric, p_timeto numeric)
+returns double precision language sql stable as $$
+    select vacationlength_days(p_persondutyid, p_datefrom, p_dateto, p_timefrom, p_timeto) * coalesce(pd.dayhours, 8)::double precision
+    from personduty pd where pd.persondutyid = p_persondutyid
+$$;

@@ -65,6 +65,7 @@ namespace CSBeHereEFModel
             mb.Entity<worktimechange>().ToTable("worktimechange").HasOne(w => w.person1).WithMany().HasForeignKey(w => w.madebypersonid);
             mb.Entity<worktimerounding>().ToTable("worktimerounding");
             mb.Entity<role>().ToTable("role");
+            mb.Entity<personstdactivity>().ToTable("personstdactivity").HasKey(s => new { s.personid, s.actcatid });
             mb.Entity<personrole>().ToTable("personrole").HasKey(r => new { r.personid, r.roleid });
             mb.Entity<rolearea>().ToTable("rolearea").HasKey(r => new { r.roleid, r.areaid });
             mb.Entity<roleactivity>().ToTable("roleactivity").HasKey(r => new { r.roleid, r.activityid });
@@ -134,6 +135,19 @@ namespace CSBeHereEFModel
         /// </summary>
         public bool CanPersonChangePassPresenceOfOtherPerson(int? loggedpersonid, int personid)
             => loggedpersonid == null || relatedpersons.Any(rp => rp.masterpersonid == loggedpersonid && rp.relatedpersonid == personid && rp.relationtype == (short)CSEntity.RelationType.manager);
+
+        /// <summary>The states of the people the person may see: himself and the people related to him (all with no person).</summary>
+        public IQueryable<personstate> GetVisiblePeople(int? personid)
+            => personstates.Where(ps => personid == null || ps.personid == personid || relatedpersons.Any(rp => rp.masterpersonid == personid && rp.relatedpersonid == ps.personid));
+
+        /// <summary>The visible people who are in an activity now.</summary>
+        public List<person> GetPresentPeople(int? personid) => GetVisiblePeople(personid).Where(ps => ps.activityid != null).Select(ps => ps.person).ToList();
+
+        /// <summary>The visible people who are in no activity now.</summary>
+        public List<person> GetAbsentPeople(int? personid) => GetVisiblePeople(personid).Where(ps => ps.activityid == null).Select(ps => ps.person).ToList();
+
+        /// <summary>Removes the block presence.</summary>
+        public void RemoveVacation(vacation vacation, int? loggedpersonid) => vacations.Remove(vacation);
 
         /// <summary>
         /// Authorizes the worktime changes and vacations by one presence authorization of the

@@ -133,6 +133,7 @@ namespace CSBeHereEFModel
         public int roleid { get; set; }
         public string name { get; set; }
         public bool swaccess_www { get; set; }
+        public string[] modules { get; set; }
     }
 
     public class personduty : entitybase
@@ -338,6 +339,8 @@ namespace CSBeHereEFModel
         public int roleid { get; set; }
         public string name { get; set; }
         public bool swaccess_www { get; set; }
+        /// <summary>The modules (ModuleNames) that the role gives.</summary>
+        public string[] modules { get; set; } = new string[0];
     }
 
     public class personrole

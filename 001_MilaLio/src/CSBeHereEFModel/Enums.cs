@@ -64,8 +64,10 @@ namespace CSBeHereEFModel
         Delete = 3,
     }
 
+    /// <summary>The kind of a block presence; its activity tells what it is.</summary>
     public enum VacationType
     {
+        Block = 0,
     }
 }
 

@@ -75,3 +75,15 @@ namespace MilaLio.PresenceXForms
         }
     }
 }
+
+namespace MilaLio.Utils
+{
+    public static class CollectionExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (T item in source)
+                action(item);
+        }
+    }
+}
