@@ -1,0 +1,41 @@
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+
+namespace Tests
+{
+    /// <summary>An HTTP context with a session, for running controllers and filters as MVC does.</summary>
+    public class FakeHttpContext : HttpContextBase
+    {
+        class FakeSession : HttpSessionStateBase
+        {
+            readonly Dictionary<string, object> values = new Dictionary<string, object>();
+            public override object this[string name] { get => values.TryGetValue(name, out var v) ? v : null; set => values[name] = value; }
+        }
+
+        class FakeRequest : HttpRequestBase
+        {
+            public override string RawUrl => "/Attendance/Attendance";
+        }
+
+        class FakeResponse : HttpResponseBase
+        {
+            public override int StatusCode { get; set; } = 200;
+        }
+
+        public override HttpSessionStateBase Session { get; } = new FakeSession();
+        public override HttpRequestBase Request { get; } = new FakeRequest();
+        public override HttpResponseBase Response { get; } = new FakeResponse();
+
+        /// <summary>The controller with this context, signed in as the person (or nobody).</summary>
+        public static T Controller<T>(int? personid) where T : Controller, new()
+        {
+            var controller = new T();
+            var context = new FakeHttpContext();
+            context.Session["UserID"] = personid;
+            context.Session["HaveSchedule"] = true;
+            controller.ControllerContext = new ControllerContext(new RequestContext(context, new RouteData()), controller);
+            return controller;
+        }
+    }
+}
