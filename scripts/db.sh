@@ -9,7 +9,7 @@ if [ -z "$(su postgres -c "psql -tAc \"select 1 from pg_roles where rolname = 'c
     su postgres -c "psql -qc \"create user csbehere password 'csbehere'\""
 fi
 if [ "${1:-}" = "--fresh" ]; then
-    su postgres -c "psql -qc 'drop database if exists csbehere'"
+    su postgres -c "psql -qc 'drop database if exists csbehere with (force)'"
 fi
 if [ -z "$(su postgres -c "psql -tAc \"select 1 from pg_database where datname = 'csbehere'\"")" ]; then
     su postgres -c "psql -qc 'create database csbehere owner csbehere'"

@@ -18,9 +18,12 @@ namespace Tests
             public override string RawUrl => "/Attendance/Attendance";
         }
 
-        class FakeResponse : HttpResponseBase
+        public class FakeResponse : HttpResponseBase
         {
+            public readonly System.Text.StringBuilder Written = new System.Text.StringBuilder();
             public override int StatusCode { get; set; } = 200;
+            public override string ContentType { get; set; }
+            public override void Write(string s) => Written.Append(s);
         }
 
         public override HttpSessionStateBase Session { get; } = new FakeSession();
@@ -36,6 +39,15 @@ namespace Tests
             context.Session["HaveSchedule"] = true;
             controller.ControllerContext = new ControllerContext(new RequestContext(context, new RouteData()), controller);
             return controller;
+        }
+
+        /// <summary>What a result writes to the response, with its status code.</summary>
+        public static string Run(Controller controller, ActionResult result)
+        {
+            var response = (FakeResponse)controller.Response;
+            response.Written.Clear();
+            result.ExecuteResult(controller.ControllerContext);
+            return response.StatusCode + " " + response.Written;
         }
     }
 }

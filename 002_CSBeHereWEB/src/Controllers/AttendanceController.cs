@@ -61,8 +61,8 @@ namespace CSBeHereWEB.Controllers
                 if (dbc.persons.Single(p => p.personid == userId).person_allroles.Any(par => par.swaccess_www))
                     userDevices = dbc.personswdevices
                         .Where(psd => psd.personid == userId)
+                        .Include(psd => psd.authentdevice.toarea).ToList()
                         .Select(psd => psd.authentdevice)
-                        .Include(ad => ad.toarea)
                         .ToList();
                 else
                     userDevices = new List<authentdevice>();
