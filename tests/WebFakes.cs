@@ -2,11 +2,25 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>An HTTP context with a session, for running controllers and filters as MVC does.</summary>
     public class FakeHttpContext : HttpContextBase
     {
+        /// <summary>
+        /// The first cookie makes Mono's System.Web read the configuration as a hosted web
+        /// application's, which a test is not: the test's own configuration is put back.
+        /// </summary>
+        static FakeHttpContext()
+        {
+            var system = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            object own = system.GetValue(null);
+            new HttpCookie("init", "init").Expires = DateTime.Now;
+            system.SetValue(null, own);
+        }
+
         class FakeSession : HttpSessionStateBase
         {
             readonly Dictionary<string, object> values = new Dictionary<string, object>();
@@ -16,6 +30,7 @@ namespace Tests
         class FakeRequest : HttpRequestBase
         {
             public override string RawUrl => "/Attendance/Attendance";
+            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
         }
 
         public class FakeResponse : HttpResponseBase
@@ -23,6 +38,7 @@ namespace Tests
             public readonly System.Text.StringBuilder Written = new System.Text.StringBuilder();
             public override int StatusCode { get; set; } = 200;
             public override string ContentType { get; set; }
+            public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
             public override void Write(string s) => Written.Append(s);
         }
 

@@ -57,6 +57,7 @@ namespace CSBeHereEFModel
             mb.Entity<personkey>().ToTable("personkey");
             mb.Entity<personshift>().ToTable("personshift");
             mb.Entity<personstate>().ToView("personstate").HasKey(s => s.personid);
+            mb.Entity<personstate>().HasOne(s => s.person).WithMany().HasForeignKey(s => s.personid);
             mb.Entity<personswdevice>().ToTable("personswdevice").HasKey(d => new { d.personid, d.authentdeviceid });
             mb.Entity<presauth>().ToTable("presauth");
             mb.Entity<relatedperson>().ToTable("relatedperson").HasKey(r => new { r.masterpersonid, r.relatedpersonid, r.relationtype });
