@@ -3,6 +3,7 @@ using CSBeHereEFModel;
 using CSBeHereWEB.Controllers;
 using CSBeHereWEB.Extensions;
 using CSBeHereWEB.Extensions.CsAuthentication;
+using Lantavex.Base;
 using MilaLio;
 using MilaLio.Utils;
 using Xunit;

@@ -123,13 +123,7 @@ namespace CSBeHereEFModel
             object result = command.ExecuteScalar();
             return result == null || result is DBNull ? default : (T)Convert.ChangeType(result, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
-    }
-}
 
-namespace CSBeHereEFModel
-{
-    public partial class CsbehereDbContext
-    {
         /// <summary>
         /// A manager of the person (relatedperson) may change the person's pass presence; with no
         /// logged person there is nothing to check.

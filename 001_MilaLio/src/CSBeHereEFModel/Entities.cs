@@ -313,10 +313,7 @@ namespace CSBeHereEFModel
         public TimeSpan minimumdelayforenterrounding { get; set; }
         public TimeSpan minimumdelayforleaverounding { get; set; }
     }
-}
 
-namespace CSBeHereEFModel
-{
     /// <summary>One scheduled shift of a duty: its time span and the hours it requires.</summary>
     public class personshift : entitybase
     {
@@ -329,10 +326,7 @@ namespace CSBeHereEFModel
         private activity _activity;
         public activity activity { get => Lazy(ref _activity); set => _activity = value; }
     }
-}
 
-namespace CSBeHereEFModel
-{
     /// <summary>Roles give their persons areas and activities (person_allroles, person_allactivities, person.allareas).</summary>
     public class role
     {

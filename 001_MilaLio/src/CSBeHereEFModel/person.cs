@@ -19,13 +19,7 @@ namespace CSBeHereEFModel
         /// <summary>The areas that the roles of this person give.</summary>
         public IEnumerable<area> allareas(CsbehereDbContext dbctx)
             => dbctx.areas.FromSqlInterpolated($"select a.* from area a where a.areaid in (select ra.areaid from rolearea ra join personrole pr on pr.roleid = ra.roleid where pr.personid = {personid})");
-    }
-}
 
-namespace CSBeHereEFModel
-{
-    public partial class person
-    {
         /// <summary>Whether two block presences of this person overlap.</summary>
         public bool VacationsOverlap(CsbehereDbContext dbctx)
         {
@@ -33,10 +27,7 @@ namespace CSBeHereEFModel
             return vacs.Any(a => vacs.Any(b => a != b && MilaLio.Modules.VacationBase.Overlap(a.datefrom, a.dateto, a.timefrom, a.timeto, b.datefrom, b.dateto, b.timefrom, b.timeto)));
         }
     }
-}
 
-namespace CSBeHereEFModel
-{
     /// <summary>The standard activity of a person in an activity category.</summary>
     public class personstdactivity : entitybase
     {

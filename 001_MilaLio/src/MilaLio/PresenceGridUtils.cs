@@ -34,10 +34,7 @@ namespace MilaLio
             return presence.Concat(required)
                 .GroupBy(b => b.day)
                 .OrderBy(g => g.Key)
-                .ToDictionary(g => g.Key.Day, g => g.GroupBy(b => b.duty).Select(d => HoursAndMinutes(d.Sum(b => b.length))).ToList());
+                .ToDictionary(g => g.Key.Day, g => g.GroupBy(b => b.duty).Select(d => d.Sum(b => b.length).ToHoursAndMinutes()).ToList());
         }
-
-        private static string HoursAndMinutes(TimeSpan t)
-            => (t < TimeSpan.Zero ? "-" : "") + $"{(int)Math.Abs(t.TotalHours)}:{Math.Abs(t.Minutes):00}";
     }
 }

@@ -12,10 +12,6 @@ namespace CSBeHereWEB.Extensions
 {
     public static class WebExtensions
     {
-        /// <summary>Hours (also over 24) and minutes, e.g. -1:05 or 27:30.</summary>
-        public static string ToHoursAndMinutes(this TimeSpan t)
-            => (t < TimeSpan.Zero ? "-" : "") + $"{(long)Math.Abs(t.TotalHours)}:{Math.Abs(t.Minutes):00}";
-
         /// <summary>A date or time from a form field, or null when it is empty or not one.</summary>
         public static DateTime? ToDateTime(this string s)
             => DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d) || DateTime.TryParse(s, out d) ? d : (DateTime?)null;
@@ -69,8 +65,6 @@ namespace CSBeHereWEB.Extensions
                 _data = data;
                 _status = status;
             }
-
-            public object Data => _data;
 
             public override void ExecuteResult(ControllerContext context)
             {

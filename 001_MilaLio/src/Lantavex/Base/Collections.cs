@@ -7,21 +7,13 @@ namespace Lantavex.Base
 
         public DefaultingDictionary(TValue defaultValue = default) => DefaultValue = defaultValue;
 
-        public new TValue this[TKey key]
-        {
-            get => TryGetValue(key, out TValue value) ? value : DefaultValue;
-            set => base[key] = value;
-        }
+        public new TValue this[TKey key] => TryGetValue(key, out TValue value) ? value : DefaultValue;
     }
 
     /// <summary>A dictionary of values whose indexer gives null for a missing key.</summary>
     public class NullingDictionary<TKey, TValue> : Dictionary<TKey, TValue> where TValue : struct
     {
-        public new TValue? this[TKey key]
-        {
-            get => TryGetValue(key, out TValue value) ? value : (TValue?)null;
-            set => base[key] = value.Value;
-        }
+        public new TValue? this[TKey key] => TryGetValue(key, out TValue value) ? value : (TValue?)null;
     }
 
     public static class GenericMinMax
@@ -68,6 +60,10 @@ namespace Lantavex.Base
         public static DateTime StartOfMonth(this DateTime d) => new DateTime(d.Year, d.Month, 1);
 
         public static DateTime LastDayOfMonth(this DateTime d) => d.StartOfMonth().AddMonths(1).AddDays(-1);
+
+        /// <summary>Hours (also over 24) and minutes, e.g. -1:05 or 27:30.</summary>
+        public static string ToHoursAndMinutes(this TimeSpan t)
+            => (t < TimeSpan.Zero ? "-" : "") + $"{(long)Math.Abs(t.TotalHours)}:{Math.Abs(t.Minutes):00}";
 
         /// <summary>The last moment of the month.</summary>
         public static DateTime EndOfMonth(this DateTime d) => d.StartOfMonth().AddMonths(1).AddTicks(-1);

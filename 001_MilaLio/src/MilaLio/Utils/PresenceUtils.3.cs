@@ -56,13 +56,9 @@ namespace MilaLio.Utils
             // Resolving this future also executes the pending duties query.
             var fundedactivities = activitiesfuture.ToList();
             var scope = new CombineScope { startdate = startdate, enddateplus1 = enddate.AddDays(1), dutyids = dutyids, isonewholemonth = isonewholemonth, iswholemonths = iswholemonths, fundedactivities = fundedactivities, evaluateauthorizations = evaluateauthorizations };
-            // Only duties that appear in the computed presences are returned. A duty with no
-            // shifts gets a dutysum of zero. A duty matched by several combined presences yields
-            // one stat per match. Foreign presence is total minus working and is clamped at zero.
-            // For example, 160h total with 150h working gives 10h foreign and TotalPresence of
-            // 160h. With 140h total, foreign is 0, TotalForeign is null and TotalPresence is 150h.
-            // Every funded activity gets a FundedActivities entry, with zero duration when it has
-            // no presence.
+            // Duties that overlap the period or appear in the computed presences are returned. A
+            // duty with no shifts gets a dutysum of zero. A duty matched by several combined
+            // presences yields one stat per match.
             return dutiesfuture
                 .Where(pd => scope.isdutyrelevant(pd))
                 .ToList()
