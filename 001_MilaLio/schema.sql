@@ -269,7 +269,7 @@ begin
     if exists (select 1 from effauthentication e join worktimechange w on w.worktimechangeid = e.createdwtcid
                where e.personid = p_personid and w.presauthid is not null
                  and (e.authenticationid = any(p_authids) or (e.requesttime >= p_from and e.requesttime <= p_to))) then
-        raise exception 'Úprava zamítnuta - Požadovaná úprava by pozměnila už autorizovanou prezenci.';
+        raise exception 'Úprava zamítnuta - Požadovaná úprava by pozměnila už autorizovanou prezenci.' using errcode = '50004';
     end if;
 end $$;
 
@@ -353,7 +353,7 @@ begin
         return null;
     end if;
     if v_wtc.presauthid is not null then
-        raise exception 'Změna pracovní doby je už autorizována.';
+        raise exception 'Změna pracovní doby je už autorizována.' using errcode = '50004';
     end if;
     delete from worktimechange where worktimechangeid = v_wtc.worktimechangeid;
     return v_wtc.worktimechangeid;

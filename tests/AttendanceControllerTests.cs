@@ -144,7 +144,14 @@ namespace Tests
             Assert.StartsWith("403", FakeHttpContext.Run(c, c.AuthorizePresence(edited.PresenceIdentifier(), p.personid, null)));
             var boss = FakeHttpContext.Controller<AttendanceController>(manager.personid);
             Assert.Equal(200, ((HttpStatusCodeResult)boss.AuthorizePresence(edited.PresenceIdentifier(), p.personid, null)).StatusCode);
-            Assert.Equal(AuthState.Authorized, new PresenceComputer(t.Ctx, Today.AddDays(-1), Today, new[] { p.personid }).FindPresenceAndPauses()[p.personid].First().AuthorizationState);
+            var authorized = new PresenceComputer(t.Ctx, Today.AddDays(-1), Today, new[] { p.personid }).FindPresenceAndPauses()[p.personid].First();
+            Assert.Equal(AuthState.Authorized, authorized.AuthorizationState);
+
+            string at(int h) => Today.AddDays(-1).AddHours(h).ToString("yyyy-MM-ddTHH:mm");
+            var edit = boss.ShowEditDialog(authorized.PresenceIdentifier(), p.personid, false, true, MilaLio.Modules.ValueType.Custom, null, at(8), MilaLio.Modules.ValueType.Custom, at(10), d.persondutyid, door.toareaid, work.activityid, "");
+            Assert.Equal((202, "Úprava zamítnuta"), (boss.Response.StatusCode, ((string[])((PartialViewResult)edit).Model)[0]));
+            Assert.Equal("Úprava zamítnuta - Požadovaná úprava by pozměnila už autorizovanou prezenci.", ((MessageBox)((PartialViewResult)boss.DeletePresence(authorized.PresenceIdentifier(), p.personid, true)).Model).Text);
+            Assert.Equal("Změna pracovní doby je už autorizována.", ((MessageBox)((PartialViewResult)c.CancelLast(true)).Model).Text);
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal(AuthState.Authorized, authorized.AuthorizationState);
             Assert.Throws<InvalidOperationException>(() => t.Ctx.TestAndAuthorizePresences(edited.GetWorkTimeChangeIdsToAuthorize().ToArray(), new int[0], manager.personid));
             var refused = new Dialog(manager.personid, authorized.Presence.basepresence, false) { OtherEnd = At(14) };
-            Assert.ThrowsAny<Exception>(() => refused.Save());
+            Assert.Throws<PresenceAlreadyAuthorizedException>(() => refused.Save());
             Assert.ThrowsAny<Exception>(() => t.Ctx.deletepresence(manager.personid, authorized.Presence.basepresence.GetAuthenticationIdForDeleting(), WorkTimeChangeType.Delete));
 
             Create(manager.personid, p, work, office, At(14), At(16));

@@ -17,8 +17,8 @@ namespace MilaLio.Modules {
         protected PresenceAlreadyAuthorizedException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) {
         }
         /// <summary>
-        /// Only the first SqlException in the InnerException chain decides the result, so a deeper
-        /// one carrying 50004 is never seen. A null argument throws NullReferenceException on the
+        /// Only the first SqlException or PostgresException in the InnerException chain decides the
+        /// result, so a deeper one carrying 50004 is never seen. A null argument throws NullReferenceException on the
         /// InnerException access.
         /// </summary>
         public static bool IsExceptionAlreadyAuthorizedException(Exception e) {
@@ -27,6 +27,8 @@ namespace MilaLio.Modules {
                     if (se.Number == 50004)
                         return true;
                     return false;
+                } else if (e is Npgsql.PostgresException pe) {
+                    return pe.SqlState == "50004";
                 } else if (e.InnerException != null) {
                     e = e.InnerException;
                 } else {
