@@ -18,8 +18,9 @@ ROOT="$PWD/002_CSBeHereWEB"
 RUN=/tmp/csbehere-web
 mkdir -p "$RUN"
 [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null || true
-pkill -f "fastcgi-mono-server4.exe" 2>/dev/null || true
+[ -f "$RUN/fastcgi.pid" ] && kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
 sed "s|@ROOT@|$ROOT|; s|@RUN@|$RUN|g" 002_CSBeHereWEB/nginx.conf > "$RUN/nginx.conf"
 nohup fastcgi-mono-server4 /applications=/:"$ROOT" /socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
+echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 echo "Serving http://127.0.0.1:8080 (sign in as admin)"

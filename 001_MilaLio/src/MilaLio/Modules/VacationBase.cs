@@ -30,6 +30,7 @@ namespace MilaLio.Modules
         public DayPart? Fraction { get; private set; }
         public DateTime DateFrom { get; private set; }
         public DateTime DateTo { get; private set; }
+        public string Note => _note;
 
         /// <summary>Opens an existing block.</summary>
         protected VacationBase(vacation vacation, CsbehereDbContext ctx)
