@@ -17,8 +17,12 @@ dotnet build 002_CSBeHereWEB/CSBeHereWEB.csproj -v q -nologo
 ROOT="$PWD/002_CSBeHereWEB"
 RUN=/tmp/csbehere-web
 mkdir -p "$RUN"
-[ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null || true
-[ -f "$RUN/fastcgi.pid" ] && kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
+# End the servers of an earlier start and wait until they are gone, so that their ports are free.
+for pidfile in "$RUN/nginx.pid" "$RUN/fastcgi.pid"; do
+    pid=$(cat "$pidfile" 2>/dev/null) || continue
+    kill "$pid" 2>/dev/null || true
+    while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
+done
 sed "s|@ROOT@|$ROOT|; s|@RUN@|$RUN|g" 002_CSBeHereWEB/nginx.conf > "$RUN/nginx.conf"
 nohup fastcgi-mono-server4 /applications=/:"$ROOT" /socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
