@@ -79,6 +79,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AJanuaryWithoutNextYearFundOrDayHoursComputesAndANewRowIsSaved()
+        {
+            using var t = new TestData();
+            var fund = t.Activity("Fond", PresenceMode.Working, fund: true);
+            var p = t.Person();
+            var d = t.Duty(p, new DateTime(2025, 1, 1));
+            d.dayhours = null;
+            t.Add(new persondutyactivity { persondutyid = d.persondutyid, activityid = fund.activityid, firstyearfund = 40 });
+            t.Add(new persondutymonthactivitysum { persondutyid = d.persondutyid, activityid = fund.activityid, month = new DateTime(2025, 12, 1), monthstarthours = 12, monthendhours = 10 });
+            t.Event(p, new DateTime(2026, 1, 5, 8, 0, 0), fund, d);
+            t.Event(p, new DateTime(2026, 1, 5, 10, 0, 0), null, d);
+
+            var stat = PresenceUtils.computepersonstats(t.Ctx, new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), new[] { p.personid }).Single();
+            Assert.Null(stat.ActivityFundInfos[fund.activityid].StartValue);
+            stat.startminutes = 0;
+            stat.endminutes = null;
+            Assert.True(stat.SaveWork(t.Ctx));
+        }
+
+        [Fact]
         public void TotalSaldoAddsDailyFiguresToTheLastSavedMonth()
         {
             using var t = new TestData();
@@ -86,6 +106,8 @@ namespace Tests
             var work = t.Activity("Práce");
             var p = t.Person();
             var d = t.Duty(p, month.AddMonths(-3));
+            var mistaken = t.Event(p, month.AddMonths(-4).AddHours(8), work, d);
+            t.Ctx.deletepresence(p.personid, mistaken.authenticationid, WorkTimeChangeType.Delete);
             t.Event(p, month.AddMonths(-3).AddHours(8), null, d);
             Assert.Equal((month.AddMonths(-3).AddHours(8), TimeSpan.Zero), PresenceUtils.ComputeTotalSaldo(p.personid));
 

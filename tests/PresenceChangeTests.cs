@@ -135,7 +135,7 @@ namespace Tests
             t.Add(new rolearea { roleid = role.roleid, areaid = office.areaid });
             t.Add(new roleactivity { roleid = role.roleid, activityid = work.activityid });
 
-            var dialog = new Dialog(p.personid, p.personid, At(8)) { PresenceBegining = ValueType.Custom, PresenceEnd = ValueType.Custom };
+            var dialog = new Dialog(p.personid, p.personid, At(8)) { PresenceEnd = ValueType.Custom };
             Assert.Equal(new[] { office.areaid }, dialog.AvailableAreas.Select(a => a.areaid));
             Assert.Equal(new[] { work.activityid }, dialog.AvialableActivities.Select(a => a.activityid));
             Assert.Equal("Pole Aktivita je povinné\nPole Oblast je povinné\nNelze vložit prezenci nulové délky", dialog.ErrorMessage.Replace(Environment.NewLine, "\n"));
@@ -143,6 +143,8 @@ namespace Tests
             dialog.Area = office;
             dialog.OtherEnd = At(9);
             Assert.True(dialog.CanConfirm);
+            dialog.PresenceBegining = ValueType.UnsetValue;
+            Assert.False(dialog.CanConfirm);
 
             var other = t.Person();
             Assert.False(new Dialog(p.personid, other.personid, At(8)).CanEdit);

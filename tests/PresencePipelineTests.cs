@@ -61,6 +61,8 @@ namespace Tests
             var open = PresenceUtils.flatten(At(8), null, At(12, 10), pauses, () => "whole", (f, t) => $"work {f:HH:mm}-{t:HH:mm}", (p, f, t) => $"pause {f:HH:mm}-{t:HH:mm}").ToList();
             Assert.Equal(new[] { "work 08:00-12:00", "pause 12:00-12:10", "work 12:10-" }, open);
             Assert.Equal(new[] { "whole" }, PresenceUtils.flatten(At(8), At(16), null, new Interval[0], () => "whole", (f, t) => "", (p, f, t) => ""));
+            // An open start with every pause after the end leaves the range whole.
+            Assert.Equal(new[] { "work -10:00" }, PresenceUtils.flatten(null, At(10), null, pauses, () => "whole", (f, t) => $"work {f:HH:mm}-{t:HH:mm}", (p, f, t) => "").ToList());
         }
 
         [Fact]
@@ -70,7 +72,7 @@ namespace Tests
             var pieces = night.dividebyday(i => true, i => i.From, i => i.To, (i, f, t) => (f ?? i.From, t ?? i.To)).ToList();
             Assert.Equal(new[] { (At(22), Day.AddDays(1)), (Day.AddDays(1), At(22).AddHours(8)) }, pieces);
             var tomidnight = new[] { new Interval(At(22), Day.AddDays(1)) }.dividebyday(i => true, i => i.From, i => i.To, (i, f, t) => (f, t)).ToList();
-            Assert.Equal(2, tomidnight.Count);
+            Assert.Single(tomidnight);
 
             var days = new[] { Day, Day.AddDays(2) }.addmissingdays(d => d, Day, Day.AddDays(3), d => $"{d.Day}", d => $"-{d.Day}").ToList();
             Assert.Equal(new[] { "2", "-3", "4", "-5" }, days);

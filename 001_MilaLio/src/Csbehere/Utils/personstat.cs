@@ -255,7 +255,7 @@ namespace Csbehere.Utils
                             if (prevmonthactsums.TryGetValue(fa, out var pas))
                             {
                                 if (pas.monthendhours != null)
-                                    startValue = pas.monthendhours.Value + (startdate.Month == 1 ? pda.nextyearfund.Value : decimal.Zero);
+                                    startValue = pas.monthendhours.Value + (startdate.Month == 1 ? pda.nextyearfund : decimal.Zero);
                                 else
                                     startValue = null;
                             }
@@ -326,6 +326,7 @@ namespace Csbehere.Utils
                 {
                     pdmws = new persondutymonthworksum { personduty = pd, month = startdate };
                     pd.persondutymonthworksums.Add(pdmws);
+                    changed = true;
                 }
                 // Rows are written only on a real difference, so the return value reports whether
                 // anything was changed.

@@ -242,9 +242,9 @@ namespace MilaLio.Modules {
             OtherBeginning = currentmom;
             OtherEnd = currentmom;
 
-            // Without a clock-in on that side no Nearest exists; a found one still starts in
-            // Custom mode at the current moment.
-            PresenceBegining = PreviousAuthentication == null ? ValueType.UnsetValue : ValueType.Custom;
+            // The beginning starts in Custom mode at the current moment; without a clock-in after
+            // it the end is left unset, else it starts in Custom mode too.
+            PresenceBegining = ValueType.Custom;
             PresenceEnd = NextAuthentication == null ? ValueType.UnsetValue : ValueType.Custom;
         }
         protected void initContextData(bool isauthorized, int? areaid, int? activityid, int? persondutyid, DateTime nearestauthbefore, DateTime nearestauthafter) {
@@ -326,8 +326,9 @@ namespace MilaLio.Modules {
                         s = OtherBeginning;
                         break;
                     }
-                // UnsetValue as beginning lands here, so reading CanConfirm or ErrorMessage throws
-                // while the beginning is unset.
+                // A presence without a beginning cannot be saved.
+                case ValueType.UnsetValue:
+                    return false;
                 default: throw new Exception("Neocekavana hodnota PresenceBeginning");
             }
             DateTime e;

@@ -62,8 +62,8 @@ public static partial class PresenceUtils
     {
         using CsbehereDbContext dbctx = new CsbehereDbContext();
         // Ordering ascending and taking the first row gives the earliest request time for this
-        // person.
-        DateTime? lastAcceptedAuthentication = (from auth in dbctx.authentications
+        // person among the clock events that no change has deleted.
+        DateTime? lastAcceptedAuthentication = (from auth in dbctx.effauthentications
                                                 where auth.personid == userID
                                                 orderby auth.requesttime
                                                 select auth)

@@ -99,7 +99,7 @@ public static partial class PresenceUtils
                                                                                                     .Value * 2)
                                                                        / 2)
                               : null,
-                      activitydays = cp != null
+                      activitydays = pd.dayhours != null && cp != null
                                          ? presencegroups.ToDefaultingDictionary(g => g.Key,
                                                                         g => g.Key
                                                                              + " ("
@@ -171,7 +171,7 @@ public static partial class PresenceUtils
     {
         // The sequence is walked by hand so that each item can be looked at together with the one
         // after it; the last item is handled after the loop.
-        IEnumerator<(roundedpresence rp, List<simplefromtoactivity> l)> enumerator = input.GetEnumerator();
+        using IEnumerator<(roundedpresence rp, List<simplefromtoactivity> l)> enumerator = input.GetEnumerator();
         // Empty input yields nothing.
         if (!enumerator.MoveNext())
             yield break;

@@ -135,7 +135,7 @@ namespace MilaLio.Utils
                 }
                 // When pauses fill the range up to to, no trailing zero-length normal piece is
                 // produced.
-                if (to == null || curfrom.Value < to.Value)
+                if (to == null || curfrom == null || curfrom.Value < to.Value)
                     yield return normconvert2(curfrom, to);
 
             }
@@ -156,7 +156,7 @@ namespace MilaLio.Utils
         {
             foreach (T p in a)
             {
-                if (dodivide(p) == false || getfrom(p).Date == getto(p).Date)
+                if (dodivide(p) == false || getfrom(p).Date == getto(p).Date || getto(p) == getfrom(p).Date.AddDays(1))
                 {
                     yield return splitter(p, null, null);
                     continue;
@@ -226,7 +226,7 @@ namespace MilaLio.Utils
         /// </summary>
         public static IEnumerable<presence> presencefromauthentications(this IEnumerable<authforpresence> auths)
         {
-            IEnumerator<authforpresence> en = auths.GetEnumerator();
+            using IEnumerator<authforpresence> en = auths.GetEnumerator();
             if (en.MoveNext())
             {
                 authforpresence last;
@@ -369,7 +369,7 @@ namespace MilaLio.Utils
         /// </summary>
         public static IEnumerable<concatenatedpresence> concatenatesameblocks(this IEnumerable<presence> pres)
         {
-            IEnumerator<presence> en = pres.GetEnumerator();
+            using IEnumerator<presence> en = pres.GetEnumerator();
             if (en.MoveNext())
             {
                 concatenatedpresence curpres = new concatenatedpresence(en.Current);
@@ -392,7 +392,7 @@ namespace MilaLio.Utils
         /// </summary>
         public static IEnumerable<List<concatenatedpresence>> concatenateworkandnonworkblocks(this IEnumerable<concatenatedpresence> pres)
         {
-            IEnumerator<concatenatedpresence> en = pres.GetEnumerator();
+            using IEnumerator<concatenatedpresence> en = pres.GetEnumerator();
 
             if (en.MoveNext())
             {
