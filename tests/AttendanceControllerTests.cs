@@ -90,6 +90,11 @@ namespace Tests
             Assert.Equal(("Saldo za", "-2:00"), ((string)c.ViewBag.Label, (string)c.ViewBag.OtherMonthSaldo));
             c.OtherMonthsPresence(null, work.activityid);
             Assert.Equal(("Čerpáno v měsíci", "0:00", lastmonth), ((string)c.ViewBag.Label, (string)c.ViewBag.OtherMonthSaldo, (DateTime)c.ViewBag.OtherMonth2));
+            // A date within the month takes the whole calendar month.
+            t.Event(p, lastmonth.AddDays(2).AddHours(8), work, d);
+            t.Event(p, lastmonth.AddDays(2).AddHours(10), null, d);
+            c.OtherMonthsPresence(lastmonth.AddDays(14), work.activityid);
+            Assert.Equal("2:00", (string)c.ViewBag.OtherMonthSaldo);
         }
 
         [Fact]

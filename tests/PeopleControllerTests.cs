@@ -122,6 +122,8 @@ namespace Tests
             Assert.Equal(day.AddHours(12), model.Rows.Single(r => r.Person.personid == eva.personid).Presences.Single().RoundedInterval.From);
             Assert.Equal(new[] { club.activityid }, model.ShowedActivities.Select(a => a.activityid));
             Assert.Equal(day, ((DailyOverviewPresence)((ViewResult)c.Index(null, null, null, null)).Model).SelectDate);
+            // Without a chosen date the overview shows the whole of today.
+            Assert.Equal(DateTime.Today, ((DailyOverviewPresence)((ViewResult)FakeHttpContext.Controller<DailyOverviewController>(teacher.personid).Index(null, null, null, null)).Model).SelectDate);
         }
     }
 }

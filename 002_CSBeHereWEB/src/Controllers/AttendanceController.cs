@@ -183,7 +183,7 @@ namespace CSBeHereWEB.Controllers
             month = Session.TryGetMonth("otherMonthsPresence", month, DateTime.Now);
             ViewBag.OtherMonth2 = month.Value;
             TimeSpan timeSpan;
-            CsbehereDbContext dbContext = new CsbehereDbContext();
+            using CsbehereDbContext dbContext = new CsbehereDbContext();
             if (activityId == null)
             {
                 ViewBag.Label = generally.BalanceFor;
@@ -192,9 +192,9 @@ namespace CSBeHereWEB.Controllers
             else
             {
                 ViewBag.Label = Sentences.TakenInMonth;
-                // The range runs from month to one month later minus a day. For 1 March that is 1
-                // March to 31 March.
-                timeSpan = PresenceUtils.computepersonstats(dbContext, month.Value, month.Value.AddMonths(1).AddDays(-1), new []{personId}, false).Sum((Func<Csbehere.Utils.personstat, TimeSpan>) (d =>
+                // The range runs over the calendar month of month, for 15 March that is 1 March to
+                // 31 March.
+                timeSpan = PresenceUtils.computepersonstats(dbContext, month.Value.StartOfMonth(), month.Value.LastDayOfMonth(), new []{personId}, false).Sum((Func<Csbehere.Utils.personstat, TimeSpan>) (d =>
                 {
                     // A person with no sums, or no entry for this activity, counts as zero instead
                     // of throwing.

@@ -16,10 +16,10 @@ namespace CSBeHereWEB.Models.Attendance
     /// Builds caption/label/value triples for the attendance summary boxes; each Generate call
     /// appends to Boxes, so calling one twice duplicates boxes.
     /// </summary>
-    public class SaldoBoxesModel
+    public class SaldoBoxesModel : IDisposable
     {
         /// <summary>
-        /// This context is created per model and never disposed here.
+        /// This context is created per model and disposed by Dispose.
         /// </summary>
         private CsbehereDbContext dbc = new CsbehereDbContext();
 
@@ -35,6 +35,8 @@ namespace CSBeHereWEB.Models.Attendance
             ActivityId = activityId;
             Boxes = new List<Tuple<string, string, string>>();
         }
+
+        public void Dispose() => dbc.Dispose();
 
         public void GenerateTopBoxes()
         {

@@ -27,7 +27,7 @@ namespace CSBeHereWEB.Models.DailyOverview
             // Each explicit argument is stored in the session under its key, and a missing
             // argument falls back to the stored value, then to the default. This keeps filters
             // across requests.
-            SelectDate = session.TryGetDate("DOD", selectDate, DateTime.Now);
+            SelectDate = session.TryGetDate("DOD", selectDate, DateTime.Today);
             OnlyEmployed = session.TryGetBool("DOE", onlyEmployed, false);
             OnlyPresent = session.TryGetBool("DOP", onlyPresnet, false);
             SelectAll = session.TryGetBool("DOA", selectAll, false);
@@ -41,8 +41,7 @@ namespace CSBeHereWEB.Models.DailyOverview
                 visibpeople = visibpeople.FilterTeam(Team, SelectAll);
                 int[] visiblepersonids = visibpeople.Select(p => p.personid).ToArray();
 
-                // The range is one day starting at SelectDate. SelectDate keeps its time of day,
-                // so with DateTime.Now the range runs from now until the same time tomorrow.
+                // The range is one day starting at SelectDate, which defaults to the start of today.
                 PresenceComputer computer = new PresenceComputer(dbctx, SelectDate, SelectDate.AddDays(1), visiblepersonids, true);
 
                 var presenceAndpresencepause = computer.FindPresenceAndPauses();

@@ -56,9 +56,8 @@ namespace CSBeHereWEB.Models.School
             //filter out persons that left but did not change activity
             personStates.RemoveAll(p =>
             {
-                // LastOrDefault takes the last signal in the collection's own order, which is not
-                // sorted by time here.
-                DateTime? lastSignalTime = p.person.signals.LastOrDefault()?.signaltime;
+                // The signals are sorted by time, so LastOrDefault takes the latest one.
+                DateTime? lastSignalTime = p.person.signals.OrderBy(s => s.signaltime).LastOrDefault()?.signaltime;
                 // A person is dropped when their last signal is later than the time they entered
                 // the activity, so someone who signalled after arriving counts as gone even though
                 // the activity was not changed. A missing signal or fromtime keeps the person.
