@@ -41,6 +41,11 @@ namespace Tests
             var fund = t.Activity("Fond", fund: true);
             var model = (AttendanceModel)((ViewResult)c.Attendance()).Model;
             Assert.Contains(model.FondsList, i => i.Value == fund.activityid.ToString());
+            // A fund the person has no allowance in shows zeros.
+            var boxes = new SaldoBoxesModel(p.personid, fund.activityid);
+            boxes.GenerateTopBoxes();
+            boxes.GenerateBottomBoxes();
+            Assert.Equal(new[] { "0:00", "0:00", "0:00", "0:00" }, boxes.Boxes.Select(b => b.Item3));
             Assert.Equal("Attendance", c.Session["CurrentPage"]);
         }
 

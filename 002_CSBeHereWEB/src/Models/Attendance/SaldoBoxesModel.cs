@@ -43,14 +43,14 @@ namespace CSBeHereWEB.Models.Attendance
             int? activityId = ActivityId;
             if (activityId.HasValue)
             {
-                // Only the first activity group is used; with no computed rows, values is null and
-                // the Sum calls below throw.
-                IGrouping<activity, activityvalues> values = (from i in new ActivityFundComputer(dbc, new int[1] { UserId },
+                // Only the first activity group is used; with no computed rows (the person has no
+                // fund in the activity) the sums below are zero.
+                IEnumerable<activityvalues> values = (from i in new ActivityFundComputer(dbc, new int[1] { UserId },
                     new int[1]
                     {
                         ActivityId.Value
                     }).Compute()
-                    group i by i.activity).FirstOrDefault();
+                    group i by i.activity).FirstOrDefault() ?? Enumerable.Empty<activityvalues>();
                 // Item1 is the box caption (year, month or weekday name), Item2 the label, Item3
                 // the formatted time.
                 Boxes.Add(new Tuple<string, string, string>(DateTime.Now.ToString("yyyy"),
@@ -84,11 +84,11 @@ namespace CSBeHereWEB.Models.Attendance
             int? activityId = ActivityId;
             if (activityId.HasValue)
             {
-                IGrouping<activity, activityvalues> values = (from i in new ActivityFundComputer(dbc, new int[1] { UserId }, new int[1]
+                IEnumerable<activityvalues> values = (from i in new ActivityFundComputer(dbc, new int[1] { UserId }, new int[1]
                     {
                         ActivityId.Value
                     }).Compute()
-                    group i by i.activity).FirstOrDefault();
+                    group i by i.activity).FirstOrDefault() ?? Enumerable.Empty<activityvalues>();
                 Boxes.Add(new Tuple<string, string, string>(DateTime.Now.ToString("yyyy"),
                     Sentences.ScheduledToTaken,
                     values.Sum(d => d.planned_ts).ToHoursAndMinutes()));
