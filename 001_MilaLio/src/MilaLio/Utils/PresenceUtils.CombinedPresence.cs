@@ -1,5 +1,8 @@
 using Csbehere.Utils;
 using CSBeHereEFModel;
+using en = CSBeHereEFModel.person;
+using en2 = Csbehere.Utils.onepresence;
+using CSEntity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,9 +22,9 @@ namespace MilaLio.Utils
             var blocks1 = (from p in pc.presencesandpauses
                            select scope.expandbyday(p)).ToList();
 
-            var blocks2 = from two in blocks1
-                          from b in two.p2
-                          select new al<aj<person, IEnumerable<ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>, ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>(two, b);
+            var blocks2 = from personpieces in blocks1
+                          from b in personpieces.pieces
+                          select new persondaypiece<persondaypieces<person, IEnumerable<daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>, daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>(personpieces, b);
 
 
             var lp = pc.blockpresences;
@@ -43,7 +46,7 @@ namespace MilaLio.Utils
                        select pg;
 
             var lpp2 = from p in blocks2
-                       group generateonepresence(p, scope) by new { p.p2.personduty, p.p1.p1.personid };
+                       group generateonepresence(p, scope) by new { p.piece.personduty, p.personpieces.person.personid };
 
 
             // Grouping again on the shared key merges pause and block entries of the same person

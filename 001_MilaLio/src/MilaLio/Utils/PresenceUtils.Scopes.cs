@@ -16,19 +16,19 @@ namespace MilaLio.Utils
 		/// The check for authorization is wrapped in a lambda, so it only runs when a caller reads
 		/// it, and it runs again on each read.
 		/// </summary>
-		private static onepresence generateonepresence(al<aj<person, IEnumerable<ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>, ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>> a, PresenceComputerScope scope)
+		private static onepresence generateonepresence(persondaypiece<persondaypieces<person, IEnumerable<daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>, daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>> a, PresenceComputerScope scope)
 		{
 			return new onepresence()
 			{
-				from = a.p2.from,
-				to = a.p2.to,
-				activity = a.p2.activity,
-				authorizationmissing = () => a.p2.basepresence.HasWorkTimeChangesWithoutAuthorization(scope.pc.enddateplus1),
-				presauthids = a.p2.basepresence.presauthids,
-				rawfrom = a.p2.rawfrom,
-				rawto = a.p2.rawto,
-				note=a.p2.note,
-				areaid=a.p2.areaid
+				from = a.piece.from,
+				to = a.piece.to,
+				activity = a.piece.activity,
+				authorizationmissing = () => a.piece.basepresence.HasWorkTimeChangesWithoutAuthorization(scope.pc.enddateplus1),
+				presauthids = a.piece.basepresence.presauthids,
+				rawfrom = a.piece.rawfrom,
+				rawto = a.piece.rawto,
+				note=a.piece.note,
+				areaid=a.piece.areaid
 			};
 		}
 
@@ -41,7 +41,7 @@ namespace MilaLio.Utils
 			/// (startdate, enddateplus1], so blocks crossing either boundary survive. An open start
 			/// falls back to pc.startdate and an open end to DateTime.Now when splitting by day.
 			/// </summary>
-			internal aj<person, IEnumerable<ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>> expandbyday(ValueTuple<person, List<ValueTuple<roundedpresence, List<simplefromtoactivity>>>> ar) => new aj<person, IEnumerable<ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>(ar.Item1, dividebyday(ar.Item2.SelectMany(r => flatten(r.Item1.roundedfrom, r.Item1.roundedto, default(DateTime?), r.Item2, () => new ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(r.Item1.personduty, r.Item1.roundedfrom, r.Item1.roundedto, r.Item1.activity, r.Item1.basepresence, r.Item1.from, r.Item1.to, r.Item1.basepresence.note, r.Item1.areaid), (from, to) => new ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(r.Item1.personduty, from, to, r.Item1.activity, r.Item1.basepresence, from, to, null, r.Item1.areaid), (sfta, sfrom, sto) => new ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(r.Item1.personduty, sfrom, sto, sfta.Activity, r.Item1.basepresence, sfta.From, sfta.To, null, r.Item1.areaid))), rp => true, rp => rp.from ?? pc.startdate, rp => rp.to ?? DateTime.Now, (rp, from, to) => new ak<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(
+			internal persondaypieces<person, IEnumerable<daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>> expandbyday(ValueTuple<person, List<ValueTuple<roundedpresence, List<simplefromtoactivity>>>> ar) => new persondaypieces<person, IEnumerable<daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>>>(ar.Item1, dividebyday(ar.Item2.SelectMany(r => flatten(r.Item1.roundedfrom, r.Item1.roundedto, default(DateTime?), r.Item2, () => new daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(r.Item1.personduty, r.Item1.roundedfrom, r.Item1.roundedto, r.Item1.activity, r.Item1.basepresence, r.Item1.from, r.Item1.to, r.Item1.basepresence.note, r.Item1.areaid), (from, to) => new daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(r.Item1.personduty, from, to, r.Item1.activity, r.Item1.basepresence, from, to, null, r.Item1.areaid), (sfta, sfrom, sto) => new daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(r.Item1.personduty, sfrom, sto, sfta.Activity, r.Item1.basepresence, sfta.From, sfta.To, null, r.Item1.areaid))), rp => true, rp => rp.from ?? pc.startdate, rp => rp.to ?? DateTime.Now, (rp, from, to) => new daypiece<personduty, DateTime?, DateTime?, activity, concatenatedpresence, DateTime?, DateTime?, string, int?>(
 				rp.personduty,
 				from ?? rp.from,
 				to ?? rp.to,
