@@ -121,7 +121,7 @@ namespace Csbehere.Utils
         /// </summary>
         private static void computemealtickets(this System.Collections.Generic.IEnumerable<onepresence> presence, decimal mealtickersafterhours)
         {
-            System.TimeSpan days = System.TimeSpan.FromHours((double)mealtickersafterhours);
+            System.TimeSpan ticketspan = System.TimeSpan.FromHours((double)mealtickersafterhours);
             System.TimeSpan sum = System.TimeSpan.Zero;
             System.DateTime ondate = System.DateTime.MinValue;
             // Records without a from throw at p.from.Value; an open end counts up to now.
@@ -141,7 +141,7 @@ namespace Csbehere.Utils
                 {
                     sum += t - f;
                     // A zero or negative threshold never ends this loop.
-                    for (; sum >= days; sum = sum.Subtract(days))
+                    for (; sum >= ticketspan; sum = sum.Subtract(ticketspan))
                     {
                         p.mealtickets += 1;
                     }

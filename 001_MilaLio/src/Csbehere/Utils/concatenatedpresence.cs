@@ -165,7 +165,7 @@ namespace Csbehere.Utils
         {
             if (!allauthentications.Where(a => a.createdwtcid != null).Select(a => a.createdwtcid.Value).Distinct().ToList().Any())
                 throw new ApplicationException("presence is not an edited presence?!");
-            var res = allauthentications.Where(wtc => wtc.createdwtcid != null && wtc.presauthid == null).Select(a => a.createdwtcid.Value).ToList();
+            var res = allauthentications.Where(a => a.createdwtcid != null && a.presauthid == null).Select(a => a.createdwtcid.Value).ToList();
             if (!res.Any())
                 throw new System.InvalidOperationException("Already authorized!");
             return res;

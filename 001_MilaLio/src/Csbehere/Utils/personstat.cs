@@ -78,7 +78,7 @@ namespace Csbehere.Utils
         {
             // The correction is the gap between the stored closing balance and the computed one,
             // e.g. end 300 against computed 240 gives +60 min.
-            get => endminutes == null || startminutes == null ? null : (int?)(endminutes - computedendminutes);
+            get => endminutes == null || startminutes == null ? null : endminutes - computedendminutes;
             set
             {
                 if (startminutes != null && value != null)
@@ -98,7 +98,7 @@ namespace Csbehere.Utils
                 RaisePropertyChanged(nameof(endminutes));
             }
         }
-        public Nullable<TimeSpan> saldocorrection_ts
+        public TimeSpan? saldocorrection_ts
         {
             get => saldocorrection_minutes == null ? null : (TimeSpan?)TimeSpan.FromMinutes(saldocorrection_minutes.Value);
             set
@@ -118,9 +118,9 @@ namespace Csbehere.Utils
 
         /// <summary>
         /// True only when the range starts on day 1 and ends exactly one month later, e.g. 1 March
-        /// to 1 April; DateTime is never null, so that test always passes.
+        /// to 1 April.
         /// </summary>
-        private bool isonewholemonth => startdate != null && startdate.Day == 1 ? enddateplus1 == startdate.AddMonths(1) : false;
+        private bool isonewholemonth => startdate.Day == 1 && enddateplus1 == startdate.AddMonths(1);
         /// <summary>
         /// Once the previous month is saved, its closing balance fixes this month's opening one.
         /// </summary>
@@ -158,9 +158,9 @@ namespace Csbehere.Utils
                     if (StartValue != null && FinalValue != null)
                     {
                         if (!FinalValueReadOnly)
-                            FinalValue = new decimal?(StartValue.Value - UsedValue + value ?? default);
+                            FinalValue = StartValue.Value - UsedValue + value ?? default;
                         else if (!StartValueReadOnly)
-                            StartValue = new decimal?(FinalValue.Value + UsedValue - value ?? default);
+                            StartValue = FinalValue.Value + UsedValue - value ?? default;
                         else
                             throw new InvalidOperationException("both values readonly?!");
                     }
@@ -238,7 +238,7 @@ namespace Csbehere.Utils
                         // A duty that starts after this period has no allowance yet.
                         if (personduty.fromdate >= enddateplus1)
                             return null;
-                        Nullable<decimal> startValue, finalValue;
+                        decimal? startValue, finalValue;
                         decimal usedValue = (decimal)(activitysums?[fa.activityid] ?? TimeSpan.Zero).TotalHours;
 
                         finalValue = null;
@@ -263,7 +263,7 @@ namespace Csbehere.Utils
                             {
                                 // An earlier saved month exists but is not the adjacent one, so
                                 // the opening value is left for the user to enter.
-                                if (prevfoundactsums.TryGetValue(fa, out var ffas))
+                                if (prevfoundactsums.TryGetValue(fa, out _))
                                     startValue = null;
                                 else
                                 {
@@ -274,12 +274,9 @@ namespace Csbehere.Utils
                                         // value: if that month is January, the added fund is
                                         // removed first, e.g. 50 - 20 = 30 h closing, and the
                                         // opening is 30 + used hours.
-                                        var csourceoffset = enddateplus1.Month == 1 ? pda.nextyearfund : (decimal?)decimal.Zero;
-                                        Nullable<decimal> toffset = csourceoffset == null ? null : (Nullable<decimal>)(offset - csourceoffset.Value);
-                                        finalValue = toffset;
-                                        var tstartValue = toffset;
-                                        offset = usedValue;
-                                        startValue = tstartValue == null ? null : (Nullable<decimal>)(tstartValue.GetValueOrDefault() + offset);
+                                        var csourceoffset = enddateplus1.Month == 1 ? pda.nextyearfund : decimal.Zero;
+                                        finalValue = offset - csourceoffset;
+                                        startValue = finalValue + usedValue;
                                     }
                                     else
                                     {
@@ -299,11 +296,11 @@ namespace Csbehere.Utils
 
                         // The closing value is derived only when nothing later is saved, because a
                         // later saved month would anchor it instead.
-                        if (!finalValue.HasValue && !nextfoundactsums.TryGetValue(fa, out var fas) && startValue.HasValue)
+                        if (!finalValue.HasValue && !nextfoundactsums.TryGetValue(fa, out _) && startValue.HasValue)
                             finalValue = startValue.Value - usedValue;
                         // Start and final are read-only when the neighbouring month is saved,
                         // since changing them would break the chain of balances.
-                        return new personstat.activitysum(pda, thisactsums.ContainsKey(fa), startValue, usedValue, finalValue, prevmonthactsums.ContainsKey(fa), nextmonthactsums.ContainsKey(fa));
+                        return new activitysum(pda, thisactsums.ContainsKey(fa), startValue, usedValue, finalValue, prevmonthactsums.ContainsKey(fa), nextmonthactsums.ContainsKey(fa));
                     });
                 }
                 return activityfundinfos;

@@ -164,12 +164,12 @@ namespace MilaLio.Modules {
             bool closingnow = (_presenceEnd == ValueType.Now);
             DateTime? otherEnd = (_presenceEnd != ValueType.Custom ? (DateTime?)null : OtherEnd);
 
-            using (var localobjectcontextt = new CsbehereDbContext()) {
+            using (var dbcontext = new CsbehereDbContext()) {
                 try {
                     // Exactly one of the begin arguments (nearest id, now flag, custom time) and
                     // one of the end arguments carries a value; UnsetValue sends all three as
                     // null/false.
-                    localobjectcontextt.editpresence(_loggedpersonid, _personid, PersonDuty?.persondutyid, Area.areaid, Activity.activityid, nearestauthbeforeid, now, otherBeginning, nearestauthafterid, closingnow, otherEnd, (short)_wtctype, _originalstartauthid, _innerauthenticationids, _note);
+                    dbcontext.editpresence(_loggedpersonid, _personid, PersonDuty?.persondutyid, Area.areaid, Activity.activityid, nearestauthbeforeid, now, otherBeginning, nearestauthafterid, closingnow, otherEnd, (short)_wtctype, _originalstartauthid, _innerauthenticationids, _note);
                 } catch (Exception ex) when (PresenceAlreadyAuthorizedException.IsExceptionAlreadyAuthorizedException(ex)) {
                     throw new PresenceAlreadyAuthorizedException(ex.Message, ex);
                 }

@@ -17,12 +17,12 @@ public static class MyWorkTimeChangesUtils
 		try
 		{
 			using TransactionForNotifications transactionForNotifications = dbctx.BeginTransaction();
-			int? nullable = dbctx.deletelastworktimechange(loggedPersonId);
-			if (nullable.HasValue)
+			int? deletedId = dbctx.deletelastworktimechange(loggedPersonId);
+			if (deletedId.HasValue)
 			{
 				// The deleted id must match the change the user selected. Another change may have
 				// become the latest in the meantime.
-				if (nullable.Value != wtc.worktimechangeid)
+				if (deletedId.Value != wtc.worktimechangeid)
 				{
 					messageBoxText = "Mazaná změna už není poslední změna prezence (v mezičase někdo již tuto změnu smazal nebo vytvořil jinou změnu prezence)";
 					caption = "Úprava zamítnuta";

@@ -63,7 +63,7 @@ public static partial class PresenceUtils
         using CsbehereDbContext dbctx = new CsbehereDbContext();
         // Ordering ascending and taking the first row gives the earliest request time for this
         // person among the clock events that no change has deleted.
-        DateTime? lastAcceptedAuthentication = (from auth in dbctx.effauthentications
+        DateTime? firstAcceptedAuthentication = (from auth in dbctx.effauthentications
                                                 where auth.personid == userID
                                                 orderby auth.requesttime
                                                 select auth)
@@ -74,10 +74,10 @@ public static partial class PresenceUtils
                                        select pd).MaxBy(d => d.fromdate)?.fromdate;
 
         DateTime? actualizeStartDate;
-        if (lastAcceptedAuthentication != null && lastDutyStartDate != null)
+        if (firstAcceptedAuthentication != null && lastDutyStartDate != null)
         {
             // Takes the later of the two dates; the start is null whenever either date is missing.
-            actualizeStartDate = (lastAcceptedAuthentication > lastDutyStartDate) ? lastAcceptedAuthentication : lastDutyStartDate;
+            actualizeStartDate = (firstAcceptedAuthentication > lastDutyStartDate) ? firstAcceptedAuthentication : lastDutyStartDate;
         }
         else
         {

@@ -4,7 +4,7 @@ namespace System.Diagnostics.CodeAnalysis
 {
     /// <summary>
     /// Declared here so that required members and SetsRequiredMembers compile on .NET Framework
-    /// 4.6.2, which does not ship these attributes.
+    /// 4.8, which does not ship these attributes.
     /// </summary>
     [AttributeUsage(System.AttributeTargets.Constructor, AllowMultiple = false, Inherited = false)]
     public sealed class SetsRequiredMembersAttribute : Attribute
