@@ -194,15 +194,10 @@ namespace CSBeHereWEB.Controllers
                 ViewBag.Label = Sentences.TakenInMonth;
                 // The range runs over the calendar month of month, for 15 March that is 1 March to
                 // 31 March.
-                timeSpan = PresenceUtils.computepersonstats(dbContext, month.Value.StartOfMonth(), month.Value.LastDayOfMonth(), new []{personId}, false).Sum((Func<Csbehere.Utils.personstat, TimeSpan>) (d =>
-                {
+                timeSpan = PresenceUtils.computepersonstats(dbContext, month.Value.StartOfMonth(), month.Value.LastDayOfMonth(), new []{personId}, false).Sum(d =>
                     // A person with no sums, or no entry for this activity, counts as zero instead
                     // of throwing.
-                    TimeSpan? nullable = d.activitysums?[(int) activityId];
-                    if (!nullable.HasValue)
-                        return TimeSpan.Zero;
-                    return nullable.GetValueOrDefault();
-                }));
+                    d.activitysums?[activityId.Value] ?? TimeSpan.Zero);
             }
             // An empty string is shown when the conversion yields null.
             ViewBag.OtherMonthSaldo = timeSpan.ToHoursAndMinutes() ?? "";

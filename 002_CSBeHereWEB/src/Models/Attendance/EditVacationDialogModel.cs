@@ -189,11 +189,7 @@ namespace CSBeHereWEB.Models.Attendance
             // while it has no authorisation attached.
             if (!editedPerson.HaveRightForVacationChanges(_ctx, base.LoggedPersonId))
             {
-                int? loggedPersonId = base.LoggedPersonId;
-                int personid = editedPerson.personid;
-                // Non-short-circuit & is harmless here: both sides are plain reads; it means
-                // "logged id equals edited person id and is set".
-                if (!((loggedPersonId.GetValueOrDefault() == personid) & loggedPersonId.HasValue))
+                if (base.LoggedPersonId != editedPerson.personid)
                 {
                     base.ErrorMessage = Sentences.YouDoNotHavePermissionEditBlockActivities;
                     return false;
