@@ -21,7 +21,7 @@ using Newtonsoft.Json;
 
 namespace CSBeHereWEB.Controllers
 {
-	[CsAuthorize("Dashboard")]
+	[CsAuthorize(ModuleNames.DASHBOARD)]
     public class AttendanceController : Controller
     {
         public AttendanceController()
@@ -120,8 +120,7 @@ namespace CSBeHereWEB.Controllers
                 var model = new PresenceVisualizer(presPRS[personId], phs, null, DateTime.Now, DateTime.Now, DateTime.Today, DateTime.Today.AddDays(1), personId, false);
                 // Null activities are removed before DistinctBy, because reading x.color on a null
                 // entry would throw.
-                List<activity> generallyAct = model
-                    ?.ShowedActivities;
+                List<activity> generallyAct = model.ShowedActivities;
                 generallyAct.RemoveAll(x => x == null);
                 // Only the first activity of each color is kept, so activities that share a color
                 // show a single entry in the legend.
@@ -169,7 +168,7 @@ namespace CSBeHereWEB.Controllers
             var model = new PresenceVisualizer(personPresence, holidaysPresence, balances, month.Value.StartOfMonth(), month.Value.EndOfMonth(), month.Value.StartOfMonth(), month.Value.StartOfMonth().AddMonths(1), personId);
             // The chosen month is remembered, so later calls without a month reopen the same one.
             Session["SelectedMonth"] = month.Value;
-            return PartialView(model?.Days);
+            return PartialView(model.Days);
         }
 
         /// <summary>

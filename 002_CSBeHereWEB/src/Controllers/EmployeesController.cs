@@ -29,7 +29,7 @@ namespace CSBeHereWEB.Controllers
         {
             using (CsbehereDbContext dbc = new CsbehereDbContext())
             {
-                var user = dbc.persons.Find(CSBeHereWEB.Extensions.CsAuthentication.SessionExtension.UserID(Session));
+                var user = dbc.persons.Find(Session.UserID());
                 var users = dbc.GetPresentPeople(user.personid);
 
                 if (string.IsNullOrEmpty(val))
@@ -46,11 +46,11 @@ namespace CSBeHereWEB.Controllers
             using (CsbehereDbContext dbc = new CsbehereDbContext())
             {
                 if (string.IsNullOrEmpty(val))
-                    return PartialView("EmployeesTable", dbc.GetAbsentPeople(CSBeHereWEB.Extensions.CsAuthentication.SessionExtension.UserID(Session)));
+                    return PartialView("EmployeesTable", dbc.GetAbsentPeople(Session.UserID()));
                 else
                 {
                     val = val.ToLower();
-                    return PartialView("EmployeesTable", dbc.GetAbsentPeople(CSBeHereWEB.Extensions.CsAuthentication.SessionExtension.UserID(Session)).Where(x => x.firstname.ToLower().Contains(val) || x.lastname.ToLower().Contains(val) || x.nick.ToLower().Contains(val)));
+                    return PartialView("EmployeesTable", dbc.GetAbsentPeople(Session.UserID()).Where(x => x.firstname.ToLower().Contains(val) || x.lastname.ToLower().Contains(val) || x.nick.ToLower().Contains(val)));
                 }
             }
         }
@@ -64,7 +64,6 @@ namespace CSBeHereWEB.Controllers
         [HttpPost]
         public ActionResult CreatePerson()
         {
-            personstate person = new personstate();
             return View();
         }
     }

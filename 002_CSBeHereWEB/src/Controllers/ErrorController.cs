@@ -1,3 +1,4 @@
+using System.Net;
 using System.Web.Mvc;
 
 namespace CSBeHereWEB.Controllers
@@ -13,19 +14,19 @@ namespace CSBeHereWEB.Controllers
         public ActionResult InternalServerError(string ex)
         {            
             ViewData["Message"] = ex;
-            Response.StatusCode = 500;
+            Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             return View();
         }
 
         public ActionResult NotFound()
         {
-            Response.StatusCode = 404;
+            Response.StatusCode = (int)HttpStatusCode.NotFound;
             return View();
         }
 
         public ActionResult Forbidden()
         {
-            Response.StatusCode = 403;
+            Response.StatusCode = (int)HttpStatusCode.Forbidden;
             return View();
         }
 

@@ -34,7 +34,7 @@ namespace CSBeHereWEB.Controllers
         [HttpPost]
         public ActionResult SchoolLeave(int presenceUserID)
         {
-            var persUserId = SessionExtension.UserID(Session);
+            var persUserId = Session.UserID();
             int.TryParse(Request.Cookies["CSBHschoolSelectActivity"]?.Value, out int groupID);
 
             var ids = new List<int>();
@@ -55,7 +55,7 @@ namespace CSBeHereWEB.Controllers
 
             using (var dbc = new CsbehereDbContext())
                 foreach (var userId in ids)
-                    dbc.setpresence(persUserId, userId, null, null, null, DateTime.Now, null, (short)1, "Ruční odchod z družiny (web)");
+                    dbc.setpresence(persUserId, userId, null, null, null, DateTime.Now, null, (short)WorkTimeChangeType.CreateNew, "Ruční odchod z družiny (web)");
 
             return new HttpStatusCodeResult(System.Net.HttpStatusCode.OK);
         }
@@ -72,7 +72,7 @@ namespace CSBeHereWEB.Controllers
 
         public ActionResult AddPresent(bool? onlyFromActivity, bool? withActivity, params int[] personsId)
         {
-            var userId = SessionExtension.UserID(Session);
+            var userId = Session.UserID();
             if (int.TryParse(Request.Cookies["CSBHschoolSelectActivity"]?.Value, out int selectedActivityId))
             {
                 if (onlyFromActivity != null)
@@ -107,7 +107,7 @@ namespace CSBeHereWEB.Controllers
                     {
                         foreach (var personId in personsId)
                         {
-                            dbc.setpresence(userId, personId, null, null, selectedActivityId, DateTime.Now, null, (short)1, "Add presence");
+                            dbc.setpresence(userId, personId, null, null, selectedActivityId, DateTime.Now, null, (short)WorkTimeChangeType.CreateNew, "Add presence");
                         }
                     }
 
@@ -127,7 +127,7 @@ namespace CSBeHereWEB.Controllers
 
         public ActionResult MovePresent(params int[] originActivities)
         {
-            var userId = SessionExtension.UserID(Session);
+            var userId = Session.UserID();
             bool.TryParse(Request.Cookies["CSBHschoolCheckOnlyFromActivity"]?.Value, out bool onlyFromGroup);
             bool.TryParse(Request.Cookies["CSBHschoolCheckOnlyWithGroup"]?.Value, out bool withGroup);
 
@@ -139,7 +139,7 @@ namespace CSBeHereWEB.Controllers
                         SchoolModel.GetActivePersons(userId, originActivities, dbc)
                             .ForEach(children =>
                         {
-                            dbc.setpresence(userId, children.personid, null, null, selectedActivityId, DateTime.Now, null, (short)1, "Change activity");
+                            dbc.setpresence(userId, children.personid, null, null, selectedActivityId, DateTime.Now, null, (short)WorkTimeChangeType.CreateNew, "Change activity");
                         });
                 }
 

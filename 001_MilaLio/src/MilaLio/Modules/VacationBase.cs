@@ -53,11 +53,11 @@ namespace MilaLio.Modules
         }
 
         /// <summary>Rebuilds the block from the posted values; a half day takes only dateFrom.</summary>
-        protected VacationBase(CsbehereDbContext ctx, int? personid, person editedPerson, vacation originalVacation, VacationType? vtype, DateTime? dateTo, DateTime? dateFrom,
+        protected VacationBase(CsbehereDbContext ctx, int? loggedPersonId, person editedPerson, vacation originalVacation, VacationType? vtype, DateTime? dateTo, DateTime? dateFrom,
             DayPart? fraction, int? duty, int? activity, string note)
         {
             _ctx = ctx;
-            LoggedPersonId = personid;
+            LoggedPersonId = loggedPersonId;
             this.editedPerson = editedPerson;
             this.originalVacation = originalVacation;
             this.vtype = vtype.GetValueOrDefault();

@@ -18,11 +18,11 @@ namespace CSBeHereWEB.Models.Attendance
         public AttendanceModel(int? loggedPersonId)
         {
             LoggedPersonId = loggedPersonId;
-            using (CsbehereDbContext p = new CsbehereDbContext())
+            using (CsbehereDbContext dbc = new CsbehereDbContext())
             {
                 // The filter runs in the database and the ToList materialises before ToString,
                 // which the query provider could not translate.
-                FondsList = (from x in (from x in p.activities
+                FondsList = (from x in (from x in dbc.activities
                                         where x.fundmanagement
                                         select x).ToList()
                              select new SelectListItem

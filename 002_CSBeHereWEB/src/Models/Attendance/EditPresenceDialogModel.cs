@@ -17,26 +17,18 @@ namespace CSBeHereWEB.Models.Attendance
     /// </summary>
     public class EditPresenceDialogModel : EditPresenceDialogAbs
     {
-        public List<SelectListItem> AvailableAreasSelect => base.AvailableAreas.ToList().ConvertAll(delegate (area a)
+        public List<SelectListItem> AvailableAreasSelect => base.AvailableAreas.ToList().ConvertAll(a => new SelectListItem
         {
-            SelectListItem selectListItem = new SelectListItem
-            {
-                Text = a.name,
-                Value = a.areaid.ToString(),
-                Selected = base.Area?.areaid == a.areaid
-            };
-            return selectListItem;
+            Text = a.name,
+            Value = a.areaid.ToString(),
+            Selected = base.Area?.areaid == a.areaid
         });
 
-        public List<SelectListItem> AvialableActivitiesSelect => base.AvialableActivities.ToList().ConvertAll(delegate (activity a)
+        public List<SelectListItem> AvialableActivitiesSelect => base.AvialableActivities.ToList().ConvertAll(a => new SelectListItem
         {
-            SelectListItem selectListItem = new SelectListItem
-            {
-                Text = a.name,
-                Value = a.activityid.ToString(),
-                Selected = base.Activity?.activityid == a.activityid
-            };
-            return selectListItem;
+            Text = a.name,
+            Value = a.activityid.ToString(),
+            Selected = base.Activity?.activityid == a.activityid
         });
 
         public List<SelectListItem> PersonDutiesSelect => (from a in base.PersonDuties
@@ -105,7 +97,7 @@ namespace CSBeHereWEB.Models.Attendance
             if (persondutyid.HasValue)
             {
                 // Single throws if the posted duty id is not among the person's duties.
-                base.PersonDuty = base.PersonDuties.Single((personduty pd) => pd.persondutyid == persondutyid.Value);
+                base.PersonDuty = base.PersonDuties.Single(pd => pd.persondutyid == persondutyid.Value);
             }
 
             if (areaid.HasValue)

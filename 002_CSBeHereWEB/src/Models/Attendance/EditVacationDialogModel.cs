@@ -58,15 +58,11 @@ namespace CSBeHereWEB.Models.Attendance
 
         public int? VacationPersonId => editedPerson?.personid;
 
-        public List<SelectListItem> AvialableActivitiesSelect => base.Activities.ToList().ConvertAll(delegate (activity a)
+        public List<SelectListItem> AvialableActivitiesSelect => base.Activities.ToList().ConvertAll(a => new SelectListItem
         {
-            SelectListItem selectListItem = new SelectListItem
-            {
-                Text = a.name,
-                Value = a.activityid.ToString(),
-                Selected = base.Activity?.activityid == a.activityid
-            };
-            return selectListItem;
+            Text = a.name,
+            Value = a.activityid.ToString(),
+            Selected = base.Activity?.activityid == a.activityid
         });
 
         public List<SelectListItem> PersonDutiesSelect => (from a in base.PersonDuties
@@ -160,18 +156,18 @@ namespace CSBeHereWEB.Models.Attendance
             DialogShowen = true;
         }
 
-        public EditVacationDialogModel(CsbehereDbContext ctx, int? personid, person person, VacationType vtype, DateTime dayfrom, DateTime? dayto = null)
+        public EditVacationDialogModel(CsbehereDbContext ctx, int? loggedPersonId, person person, VacationType vtype, DateTime dayfrom, DateTime? dayto = null)
             : base(ctx, person, dayfrom, dayto)
         {
-            base.LoggedPersonId = personid;
+            base.LoggedPersonId = loggedPersonId;
             this.vtype = vtype;
             DialogShowen = true;
         }
 
-        public EditVacationDialogModel(CsbehereDbContext ctx, int? personid, person editedPerson, vacation originalVacation, VacationType? vtype, DateTime? dateTo, DateTime? dateFrom, DayPart? fraction, int? duty, int? activity, string note)
-            : base(ctx, personid, editedPerson, originalVacation, vtype, dateTo, dateFrom, fraction, duty, activity, note)
+        public EditVacationDialogModel(CsbehereDbContext ctx, int? loggedPersonId, person editedPerson, vacation originalVacation, VacationType? vtype, DateTime? dateTo, DateTime? dateFrom, DayPart? fraction, int? duty, int? activity, string note)
+            : base(ctx, loggedPersonId, editedPerson, originalVacation, vtype, dateTo, dateFrom, fraction, duty, activity, note)
         {
-            base.LoggedPersonId = personid;
+            base.LoggedPersonId = loggedPersonId;
             DialogShowen = true;
         }
 

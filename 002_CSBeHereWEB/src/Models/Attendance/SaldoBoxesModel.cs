@@ -40,16 +40,12 @@ namespace CSBeHereWEB.Models.Attendance
 
         public void GenerateTopBoxes()
         {
-            int? activityId = ActivityId;
-            if (activityId.HasValue)
+            if (ActivityId.HasValue)
             {
                 // Only the first activity group is used; with no computed rows (the person has no
                 // fund in the activity) the sums below are zero.
-                IEnumerable<activityvalues> values = (from i in new ActivityFundComputer(dbc, new int[1] { UserId },
-                    new int[1]
-                    {
-                        ActivityId.Value
-                    }).Compute()
+                IEnumerable<activityvalues> values = (from i in new ActivityFundComputer(dbc, new[] { UserId },
+                    new[] { ActivityId.Value }).Compute()
                     group i by i.activity).FirstOrDefault() ?? Enumerable.Empty<activityvalues>();
                 // Item1 is the box caption (year, month or weekday name), Item2 the label, Item3
                 // the formatted time.
@@ -64,30 +60,26 @@ namespace CSBeHereWEB.Models.Attendance
             {
                 // Balance runs from the first of the month to yesterday, so today's presence is
                 // not counted twice with the "today" box.
-                TimeSpan item = PresenceUtils.computepersonbalance(dbc, DateTime.Today.StartOfMonth(), DateTime.Today.AddDays(-1.0),
+                TimeSpan balance = PresenceUtils.computepersonbalance(dbc, DateTime.Today.StartOfMonth(), DateTime.Today.AddDays(-1),
                     UserId, null);
                 // Sums today's combined presence clipped to today, covering the span from midnight
                 // to the next midnight.
-                TimeSpan timeSpan = TimeSpan.FromTicks((from d in PresenceUtils.computecombinedpresence(new PresenceComputer(dbc,
+                TimeSpan todayPresence = TimeSpan.FromTicks((from d in PresenceUtils.computecombinedpresence(new PresenceComputer(dbc,
                     DateTime.Today,
-                    DateTime.Today.AddDays(1.0),
-                    new int[1] { UserId }, true)).ToList() select d.presence.Sum(pr => pr.getlength(DateTime.Today).Ticks)).Sum());
-                Boxes.Add(new Tuple<string, string, string>(DateTime.Now.ToString("ddd"), generally.Today, timeSpan.ToHoursAndMinutes()));
+                    DateTime.Today.AddDays(1),
+                    new[] { UserId }, true)).ToList() select d.presence.Sum(pr => pr.getlength(DateTime.Today).Ticks)).Sum());
+                Boxes.Add(new Tuple<string, string, string>(DateTime.Now.ToString("ddd"), generally.Today, todayPresence.ToHoursAndMinutes()));
                 Boxes.Add(new Tuple<string, string, string>(DateTime.Now.ToString("MMM"),
                     generally.BalanceOfPreviousDays,
-                    item.ToHoursAndMinutes()));
+                    balance.ToHoursAndMinutes()));
             }
         }
 
         public void GenerateBottomBoxes()
         {
-            int? activityId = ActivityId;
-            if (activityId.HasValue)
+            if (ActivityId.HasValue)
             {
-                IEnumerable<activityvalues> values = (from i in new ActivityFundComputer(dbc, new int[1] { UserId }, new int[1]
-                    {
-                        ActivityId.Value
-                    }).Compute()
+                IEnumerable<activityvalues> values = (from i in new ActivityFundComputer(dbc, new[] { UserId }, new[] { ActivityId.Value }).Compute()
                     group i by i.activity).FirstOrDefault() ?? Enumerable.Empty<activityvalues>();
                 Boxes.Add(new Tuple<string, string, string>(DateTime.Now.ToString("yyyy"),
                     Sentences.ScheduledToTaken,

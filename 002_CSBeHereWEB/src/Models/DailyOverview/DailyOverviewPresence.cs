@@ -50,17 +50,15 @@ namespace CSBeHereWEB.Models.DailyOverview
                 var res = new PresenceVisualizer(SelectDate, visibpeople, presenceAndpresencepause.AsEnumerable(), holidays);
 
 
-                // The null check on res does not protect acts; a null ShowedActivities would throw
-                // on RemoveAll.
-                var acts = res?.ShowedActivities;
+                var acts = res.ShowedActivities;
                 acts.RemoveAll(x => x is null);
                 // Activities that share a colour collapse to the first one, so the legend shows
                 // one entry per colour.
                 acts = acts.DistinctBy(x => x.color).ToList();
-                var allTeams = dbctx.activities.OrderBy(a => a.normalordering).ToList();
+                var allActivities = dbctx.activities.OrderBy(a => a.normalordering).ToList();
                 // Except compares by reference and equality. Activities dropped as colour
                 // duplicates end up among the other activities.
-                OtherActivities = allTeams.Except(acts).ToList();
+                OtherActivities = allActivities.Except(acts).ToList();
                 ShowedActivities = acts;
                 Rows = res.Days;
             }

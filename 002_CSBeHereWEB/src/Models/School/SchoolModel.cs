@@ -1,4 +1,5 @@
 using CSBeHereEFModel;
+using MilaLio.Const;
 using MilaLio.Utils;
 using System;
 using System.Collections.Generic;
@@ -24,9 +25,9 @@ namespace CSBeHereWEB.Models.School
         {
             using (CsbehereDbContext dbctx = new CsbehereDbContext())
             {
-                // Only activities with category 1 are offered, ordered by normalordering, and the
+                // Only activities of the družina category are offered, ordered by normalordering, and the
                 // same filter is used for the move list in AddPresentModel.
-                var activities = dbctx.activities.Where(x => x.actcatid == (int?)(short)1).OrderBy(a => a.normalordering).ToList();
+                var activities = dbctx.activities.Where(x => x.actcatid == DruzinaConsts.actcatid_druzina).OrderBy(a => a.normalordering).ToList();
                 // A requested activity that is not in the offered list is ignored; the first
                 // offered activity is used instead, or null when none exist.
                 if (activities.Exists(a => a.activityid == selectedActivity))
@@ -147,10 +148,10 @@ namespace CSBeHereWEB.Models.School
                         .ThenBy(x => x.persongroupid).ToList();
                     if (WithActivity)
                     {
-                        // Index 1 of stdactivities must exist for every person, otherwise this
+                        // The družina entry of stdactivities must exist for every person, otherwise this
                         // throws. A null entry there means the person has no standard activity and
                         // is excluded.
-                        personStates = personStates.Where(p => p.person.stdactivities[1] != null).ToList();
+                        personStates = personStates.Where(p => p.person.stdactivities[DruzinaConsts.actcatid_druzina] != null).ToList();
                     }
                     if (AnyActivity)
                     {
@@ -162,7 +163,7 @@ namespace CSBeHereWEB.Models.School
                     {
                         personStates = personStates.Where(p =>
                         {
-                            activity act = p.person.stdactivities[1];
+                            activity act = p.person.stdactivities[DruzinaConsts.actcatid_druzina];
                             // In this branch selectedActivity is always set, so a null standard
                             // activity never matches.
                             return act == null ? selectedActivity == null
@@ -202,7 +203,7 @@ namespace CSBeHereWEB.Models.School
                     }).OrderBy(x => x.Group.Name).ThenBy(x => x.Text).ToList();
                     //activitymove select
                     this.ActivityMoveSelect = dbctx.activities
-                        .Where(a => a.actcatid == (int?)(short)1).OrderBy(a => a.normalordering)
+                        .Where(a => a.actcatid == DruzinaConsts.actcatid_druzina).OrderBy(a => a.normalordering)
                         .ToList().Where(x => !AnyActivity || x.activityid != selectedActivity)
                         .Select(a => new SelectListItem
                         {
