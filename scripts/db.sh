@@ -13,5 +13,5 @@ if [ "${1:-}" = "--fresh" ]; then
 fi
 if [ -z "$(su postgres -c "psql -tAc \"select 1 from pg_database where datname = 'csbehere'\"")" ]; then
     su postgres -c "psql -qc 'create database csbehere owner csbehere'"
-    PGPASSWORD=csbehere psql -h 127.0.0.1 -U csbehere -d csbehere -q -v ON_ERROR_STOP=1 -f 001_MilaLio/schema.sql
+    PGPASSWORD=csbehere psql -h 127.0.0.1 -U csbehere -d csbehere -q -v ON_ERROR_STOP=1 -f MilaLio/schema.sql
 fi

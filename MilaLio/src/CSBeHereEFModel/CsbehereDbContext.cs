@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 namespace CSBeHereEFModel
 {
     /// <summary>
-    /// The attendance database (PostgreSQL, schema in 001_MilaLio/schema.sql). The connection
+    /// The attendance database (PostgreSQL, schema in MilaLio/schema.sql). The connection
     /// string named CsbehereDbContext comes from the application's .config.
     /// </summary>
     public partial class CsbehereDbContext : DbContext
